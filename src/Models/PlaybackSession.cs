@@ -1,12 +1,5 @@
 namespace SELVEZO.MediaStudio.Models;
 
-public enum EndActionKind
-{
-    Stop,
-    ReplayCurrent,
-    PlayIndex
-}
-
 /// <summary>
 /// Index is meaningful only for PlayIndex; the other kinds leave it at -1.
 /// </summary>
@@ -24,6 +17,24 @@ public readonly record struct SessionWindowPlacement(
     double Height,
     bool Maximized,
     bool Topmost);
+
+public sealed record PlaybackSessionSnapshot(
+    Guid Id,
+    string Source,
+    long PositionMs,
+    PlaybackRunState RunState,
+    int Volume,
+    bool IsMuted,
+    double Speed,
+    int? AudioTrackId,
+    int? SubtitleTrackId,
+    string VideoSizingMode,
+    PlaybackHostKind Host,
+    PlaybackHostKind OriginHost,
+    SessionWindowPlacement? SecondaryPlacement,
+    string? ErrorMessage,
+    string? PlaylistContext,
+    int PlaylistIndex);
 
 public sealed class PlaybackSession
 {
