@@ -35,6 +35,7 @@ public sealed class AppSettings
     public double DefaultSpeed { get; set; } = 1;
     public int SeekStepSeconds { get; set; } = 5;
     public string AudioStereoMode { get; set; } = "Stereo";
+    public float[]? EqualizerBands { get; set; }
 
     public VisualizerStyle VisualizerStyle { get; set; } = VisualizerStyle.ClassicSpectrum;
     public int VisualizerFps { get; set; }
