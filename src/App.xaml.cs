@@ -22,7 +22,7 @@ public partial class MainWindow
         };
         // Returns the animation after WithFrameRate, so callers get that version rather than the
         // bare one built above.
-        return a.WithFrameRate();
+        return a.WithFrameRate(30);
     }
 
     private async Task ConvertFormatAsync(string filter, string ext)
@@ -50,14 +50,5 @@ public partial class MainWindow
     private struct CursorPoint
     {
         public int X, Y;
-    }
-
-    private enum RepeatChoice
-    {
-        Off,
-        PlaylistForever,
-        TrackForever,
-        TrackOnce,
-        PlaylistOnce
     }
 }

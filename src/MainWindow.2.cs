@@ -10,7 +10,6 @@ using LibVLCSharp.Shared;
 using Microsoft.Win32;
 using SELVEZO.MediaStudio.Audio;
 using SELVEZO.MediaStudio.Controls;
-using SELVEZO.MediaStudio.Codecs;
 using SELVEZO.MediaStudio.Dialogs;
 using SELVEZO.MediaStudio.Models;
 using SELVEZO.MediaStudio.Services;
@@ -162,7 +161,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         // media even if it also looks like a URL.
         if (File.Exists(value) || Directory.Exists(value))
         {
-            _ = _windowManager.OpenFilesAsync(new[] { value }, forceNew: false, owner: this);
+            _ = _windowManager.OpenFilesAsync(new[] { value }, forceNewWindow: false, target: this);
             return;
         }
 
@@ -231,7 +230,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         }
 
         ShowOsd("Đang quét thư mục...");
-        var opened = await _windowManager.OpenFilesAsync(new[] { dialog.FolderName }, forceNew: false, owner: this);
+        var opened = await _windowManager.OpenFilesAsync(new[] { dialog.FolderName }, forceNewWindow: false, target: this);
         // The window may close during the async folder scan; the message is skipped then so it has
         // no closing owner.
         if (!opened && !_isClosing)
@@ -572,6 +571,11 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         }
 
         _settings.ApplyPreferencesFrom(dialog.Settings);
+        if (dialog.ClearHistoryRequested)
+        {
+            _settings.RecentFiles.Clear();
+            _settings.ResumePositions.Clear();
+        }
         // Hardware decoding is pushed to the libVLC service before saving so the next open uses
         // it.
         _libVlcService.HardwareDecodingPreferred = _settings.HardwareDecodingPreferred;

@@ -19,7 +19,6 @@ using SELVEZO.MediaStudio.Dialogs;
 using SELVEZO.MediaStudio.Models;
 using SELVEZO.MediaStudio.Services;
 using SELVEZO.MediaStudio.Windows;
-using SELVEZO.MediaStudio.Workspace;
 
 namespace SELVEZO.MediaStudio;
 

@@ -8,7 +8,6 @@ using System.Windows.Media;
 using SELVEZO.MediaStudio.Models;
 using SELVEZO.MediaStudio.Playback;
 using SELVEZO.MediaStudio.Services;
-using SELVEZO.MediaStudio.Theming;
 using SELVEZO.MediaStudio.Windows;
 
 namespace SELVEZO.MediaStudio;

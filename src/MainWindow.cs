@@ -13,7 +13,6 @@ using System.Windows.Threading;
 using SELVEZO.MediaStudio.Dialogs;
 using SELVEZO.MediaStudio.Models;
 using SELVEZO.MediaStudio.Services;
-using SELVEZO.MediaStudio.Utilities;
 using SELVEZO.MediaStudio.Windows;
 using WinForms = System.Windows.Forms;
 
@@ -63,10 +62,10 @@ public partial class MainWindow : Window, IPlaybackWindowShell
 
     private void UpdateArtLayoutForVisualizer()
     {
-        // Radial and Orbit draw around the artwork, so the art and title move down (70 and 96 px
-        // top margin) and the art loses its 190 px bottom margin; other styles keep the art above
-        // a lower band.
-        bool artistArtPeaks = _settings.VisualizerStyle is VisualizerStyle.Radial or VisualizerStyle.Orbit;
+        // CircleSpectrum and MeteorSky draw around the artwork, so the art and title move down (70
+        // and 96 px top margin) and the art loses its 190 px bottom margin; other styles keep the
+        // art above a lower band.
+        bool artistArtPeaks = _settings.VisualizerStyle is VisualizerStyle.CircleSpectrum or VisualizerStyle.MeteorSky;
         AudioTitleText.Margin = new Thickness(0, artistArtPeaks ? 96 : 18, 0, 0);
         NowPlayingArt.Margin = new Thickness(40, artistArtPeaks ? 70 : 0, 40, artistArtPeaks ? 0 : 190);
         // The visualizer size depends on the layout just chosen, so it must be
@@ -216,7 +215,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
     {
         // The sleep-after-queue check fires only on the last item with repeat off; with repeat on
         // the queue never ends, so the timer waits.
-        if (_sleepAfterTrack || (_sleepAfterQueue && _playlistIndex >= _queue.Count - 1 && _playbackState.TrackRepeat == PlaybackRepeatMode.Off))
+        if (_sleepAfterTrack || (_sleepAfterQueue && _playlistIndex >= _queue.Count - 1 && _playbackState.TrackRepeat == TrackRepeatMode.Off))
         {
             CancelSleepTimer();
             ActiveStop();
@@ -226,7 +225,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
 
         // Autoplay being off still lets repeat modes continue, because repeat is an explicit
         // request to keep playing.
-        if (!_settings.AutoplayNext && _playbackState.TrackRepeat == PlaybackRepeatMode.Off)
+        if (!_settings.AutoplayNext && _playbackState.TrackRepeat == TrackRepeatMode.Off)
         {
             ActiveStop();
             return;

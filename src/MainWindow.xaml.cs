@@ -83,13 +83,13 @@ public partial class MainWindow : Window, IPlaybackWindowShell
             Title = "Mở media"
         };
         if (dlg.ShowDialog(this) != true) return;
-        await _windowManager.OpenFilesAsync(dlg.FileNames, asNewWindow: false, this, true);
+        await _windowManager.OpenFilesAsync(dlg.FileNames, forceNewWindow: false, this, true);
     }
 
     void OpenMediaAccordingToPreference(string file)
     {
         if (!File.Exists(file)) return;
-        _ = _windowManager.OpenFilesAsync(new[] { file }, asNewWindow: false, this, true);
+        _ = _windowManager.OpenFilesAsync(new[] { file }, forceNewWindow: false, this, true);
     }
 
     async void OpenInNewWindow_Click(object sender, RoutedEventArgs e)
@@ -101,13 +101,13 @@ public partial class MainWindow : Window, IPlaybackWindowShell
             Title = "Mở trong cửa sổ mới"
         };
         if (dlg.ShowDialog(this) != true) return;
-        await _windowManager.OpenFilesAsync(dlg.FileNames, asNewWindow: true, null, true);
+        await _windowManager.OpenFilesAsync(dlg.FileNames, forceNewWindow: true, null, true);
     }
 
     void OpenTrackInNewWindow_Click(object sender, RoutedEventArgs e)
     {
         if (sender is FrameworkElement { DataContext: TrackItem track })
-            _ = _windowManager.OpenFilesAsync(new[] { track.FilePath }, asNewWindow: true, null, true);
+            _ = _windowManager.OpenFilesAsync(new[] { track.FilePath }, forceNewWindow: true, null, true);
     }
 
     // ---------------- Nối với WindowManager (IPlaybackWindowShell) ---------
@@ -133,12 +133,8 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         }
     }
 
-    public void OpenMediaFromWindowManager(string file, bool addToQueue = true)
-    {
-        if (addToQueue && File.Exists(file))
-            AddToQueue(file);
-        OpenMedia(file);
-    }
+    /// <summary>A restart opens the file from its beginning rather than its resume position.</summary>
+    public void OpenMediaFromWindowManager(string file, bool restart = false) => OpenMedia(file, restart: restart);
 
     public bool TryGetQueueIndex(string file, out int index)
     {
@@ -349,7 +345,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
     TrackItem? FindQueueTrack(string file) =>
         _queue.FirstOrDefault(t => string.Equals(t.FilePath, file, StringComparison.OrdinalIgnoreCase));
 
-    void OpenMedia(string file, bool manualChange = true)
+    void OpenMedia(string file, bool manualChange = true, bool restart = false)
     {
         if (!File.Exists(file))
         {
@@ -371,7 +367,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         _settingsService.Save(_settings);
 
         // Read after RecordOpened, and applied later when the player reports Playing.
-        _pendingResumePosition = _history.GetResumePosition(_settings, file);
+        _pendingResumePosition = restart ? 0 : _history.GetResumePosition(_settings, file);
 
         var track = AddToQueue(file);
         _currentNetworkUrl = null;
