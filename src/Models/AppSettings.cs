@@ -57,6 +57,12 @@ public sealed class AppSettings
     public string? SelectedPlaylistName { get; set; }
 
     /// <summary>
+    /// Saved playlists, Liked and edited tags. Kept here because settings.json is the only file
+    /// the privacy clean-up leaves in the app-data folder.
+    /// </summary>
+    public MediaLibrary Library { get; set; } = new();
+
+    /// <summary>
     /// Milliseconds per file. Keys compare without case, also after loading from JSON.
     /// </summary>
     public Dictionary<string, long> ResumePositions

@@ -2,12 +2,19 @@ namespace SELVEZO.MediaStudio.Models;
 
 public sealed class MediaLibrary
 {
+    private Dictionary<string, TrackMetadata> _trackMetadata = new(StringComparer.OrdinalIgnoreCase);
+
     public List<MediaPlaylist> Playlists { get; set; } = new();
 
     /// <summary>
-    /// Keys compare case-insensitively, so paths differing only in case share one entry.
+    /// Keys compare case-insensitively, so paths differing only in case share one entry, also
+    /// after loading from JSON.
     /// </summary>
-    public Dictionary<string, TrackMetadata> TrackMetadata { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, TrackMetadata> TrackMetadata
+    {
+        get => _trackMetadata;
+        set => _trackMetadata = new(value ?? new(), StringComparer.OrdinalIgnoreCase);
+    }
 }
 
 public sealed class MediaPlaylist
