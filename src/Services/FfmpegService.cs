@@ -34,6 +34,14 @@ public sealed class FfmpegService
     public bool IsAvailable =>
         File.Exists(FfmpegPath);
 
+    public async Task<MediaProbeResult?> ProbeAsync(
+        string input,
+        CancellationToken cancellationToken = default)
+    {
+        string? output = await ReadInputReportAsync(input, cancellationToken);
+        return output is null ? null : MediaProbeParser.Parse(output);
+    }
+
     public async Task<bool?> ProbeHasVideoAsync(
         string input,
         CancellationToken cancellationToken = default)
