@@ -116,7 +116,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         var wasPlaying = _player.IsPlaying;
         // Playback restarts at the saved time and stays paused if it was paused, so a style change
         // never starts playback on its own.
-        OpenWithPreferredEngine(_currentFile, resumeAt, openPaused: !wasPlaying);
+        OpenWithPreferredEngine(_currentFile, resumeAt, startPaused: !wasPlaying);
     }
 
     private void QuickOpen_Click(object sender, RoutedEventArgs e) => PickAndOpen();

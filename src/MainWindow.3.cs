@@ -447,6 +447,6 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         // A speed of zero or less is treated as 1 before the step is added, and the result is
         // rounded to two decimals so repeated steps do not drift; for example 1.1 + 0.1 gives 1.2.
         var next = Math.Round((_mainSession.Speed <= 0 ? 1 : _mainSession.Speed) + delta, 2);
-        SetSpeed(next, showOsd: true);
+        SetSpeed(next, announce: true);
     }
 }
