@@ -1,0 +1,55 @@
+using SELVEZO.MediaStudio.Models;
+using SELVEZO.MediaStudio.Services;
+
+namespace SELVEZO.MediaStudio.Tests;
+
+public class AppStartTests
+{
+    [Fact]
+    public async Task A_second_copy_forwards_its_launch_request_to_the_primary()
+    {
+        using var second = new SingleInstanceService();
+        var received = new TaskCompletionSource<LaunchRequest>();
+        using (var primary = new SingleInstanceService())
+        {
+            Assert.True(primary.TryBecomePrimary());
+            Assert.False(second.TryBecomePrimary());
+            primary.StartServer(request =>
+            {
+                received.TrySetResult(request);
+                return Task.CompletedTask;
+            });
+
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(3));
+            Assert.True(await second.ForwardAsync(new LaunchRequest(["/media/a.mp4", "https://example.com/live.m3u8"], true), timeout.Token));
+            var request = await received.Task.WaitAsync(TimeSpan.FromSeconds(3));
+            Assert.Equal(["/media/a.mp4", "https://example.com/live.m3u8"], request.Files);
+            Assert.True(request.ForceNewWindow);
+        }
+
+        // With the primary gone, forwarding gives up at the timeout and the second copy takes over.
+        using var shortWait = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+        Assert.False(await second.ForwardAsync(new LaunchRequest([]), shortWait.Token));
+        Assert.True(second.TryBecomePrimary());
+    }
+
+    [Fact]
+    public void Cleanup_keeps_settings_json_and_removes_the_rest()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "selvezo-appdata-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(folder, "thumbnails"));
+        File.WriteAllText(Path.Combine(folder, "thumbnails", "a.jpg"), "x");
+        File.WriteAllText(Path.Combine(folder, "history.json"), "[]");
+        File.WriteAllText(Path.Combine(folder, "settings.json"), "{}");
+        try
+        {
+            PrivacyCleanupService.RemoveLegacyMediaData(folder);
+            Assert.Equal(["settings.json"], Directory.GetFileSystemEntries(folder).Select(Path.GetFileName));
+            Assert.Equal("{}", File.ReadAllText(Path.Combine(folder, "settings.json")));
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+}
