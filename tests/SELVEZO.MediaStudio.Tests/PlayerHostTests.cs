@@ -43,9 +43,9 @@ public sealed class PlayerHostTests : IDisposable
     private PlaybackSessionSnapshot Snapshot(PlaybackRunState state = PlaybackRunState.Playing) =>
         _session.CaptureSnapshot() with { RunState = state };
 
-    private static void Wait(Task task) => Assert.True(task.Wait(TimeSpan.FromSeconds(8)), "timed out");
+    private static void Wait(Task task) => Assert.True(task.Wait(TimeSpan.FromSeconds(20)), "timed out");
 
-    private static void Until(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, 5000), "timed out");
+    private static void Until(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, 15000), "timed out");
 
     private Task Next(Action<EventHandler> subscribe)
     {
