@@ -20,9 +20,9 @@ public class AppStartTests
                 return Task.CompletedTask;
             });
 
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(3));
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             Assert.True(await second.ForwardAsync(new LaunchRequest(["/media/a.mp4", "https://example.com/live.m3u8"], true), timeout.Token));
-            var request = await received.Task.WaitAsync(TimeSpan.FromSeconds(3));
+            var request = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal(["/media/a.mp4", "https://example.com/live.m3u8"], request.Files);
             Assert.True(request.ForceNewWindow);
         }

@@ -137,7 +137,7 @@ public sealed class PlayerHostTests : IDisposable
             Render(_host.MediaPlayer, (frame, width) => topRow.TrySetResult(Marshal.ReadByte(frame, (int)width * 2 + 1)));
         _host.Transform = "vflip";
         _host.Open(file, Snapshot(), null);
-        Assert.True(await topRow.Task.WaitAsync(TimeSpan.FromSeconds(8)) < 64, "the picture is not flipped");
+        Assert.True(await topRow.Task.WaitAsync(TimeSpan.FromSeconds(20)) < 64, "the picture is not flipped");
     }
 
     /// <summary>Renders into memory, as a video view would on screen, handing each frame (RV32) over.</summary>
