@@ -87,7 +87,17 @@ public sealed class PlaybackEffectsService(AppSettings settings, AppSettingsServ
     private void ApplyStereoMode()
     {
         if (player() is not { } target) return;
-        if (Enum.TryParse(StereoMode, true, out AudioOutputChannel channel) && channel != AudioOutputChannel.Error)
-            target.SetChannel(channel);
+        if (!Enum.TryParse(StereoMode, true, out AudioOutputChannel channel) || channel == AudioOutputChannel.Error
+            || target.SetChannel(channel)) return;
+        // The audio output appears a moment after the media starts, and SetChannel fails until
+        // then, so the next playing time tries again, from the thread pool as LibVLC must not be
+        // called from inside its events.
+        EventHandler<MediaPlayerTimeChangedEventArgs>? retry = null;
+        retry = (_, _) =>
+        {
+            target.TimeChanged -= retry;
+            ThreadPool.QueueUserWorkItem(_ => ApplyStereoMode());
+        };
+        target.TimeChanged += retry;
     }
 }

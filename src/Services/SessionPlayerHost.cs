@@ -12,6 +12,7 @@ public sealed class SessionPlayerHost : IDisposable
 {
     private readonly SharedLibVlcService _libVlc;
     private readonly PlaybackSession _session;
+    private readonly Func<SubtitleSettings>? _subtitleStyle;
     private readonly object _gate = new();
     private bool _disposed;
     private LibVLC _playerLibVlc;
@@ -22,10 +23,12 @@ public sealed class SessionPlayerHost : IDisposable
     // Tracks, and the position of a paused start, wait for the media to start.
     private PlaybackSessionSnapshot? _pendingStart;
 
-    public SessionPlayerHost(SharedLibVlcService libVlc, PlaybackSession session)
+    /// <param name="subtitleStyle">The subtitle style, read at every Open.</param>
+    public SessionPlayerHost(SharedLibVlcService libVlc, PlaybackSession session, Func<SubtitleSettings>? subtitleStyle = null)
     {
         _libVlc = libVlc;
         _session = session;
+        _subtitleStyle = subtitleStyle;
         _playerLibVlc = libVlc.LibVLC;
         MediaPlayer = CreatePlayer(_playerLibVlc);
     }
@@ -54,9 +57,11 @@ public sealed class SessionPlayerHost : IDisposable
     public void Open(string source, PlaybackSessionSnapshot snapshot, Action<Media>? configureMedia)
     {
         MediaPlayer.Stop();
-        // The transform filter lives in the LibVLC instance, so a different transform needs a
-        // player of the matching instance.
-        var libVlc = _libVlc.ForTransform(Transform);
+        // The transform filter and the subtitle style live in the LibVLC instance, so a different
+        // one needs a player of the matching instance.
+        var options = Transform == "0" ? new List<string>() : ["--video-filter=transform", "--transform-type=" + Transform];
+        if (_subtitleStyle is not null) options.AddRange(SubtitleService.StyleOptions(_subtitleStyle()));
+        var libVlc = _libVlc.ForOptions(options);
         if (!ReferenceEquals(libVlc, _playerLibVlc))
         {
             MediaPlayer old;

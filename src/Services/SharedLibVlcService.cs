@@ -3,13 +3,13 @@ using LibVLCSharp.Shared;
 namespace SELVEZO.MediaStudio.Services;
 
 /// <summary>
-/// One LibVLC for every playback window. A rotated or flipped picture needs an instance of its
-/// own, since LibVLC 3 reads the transform filter only from instance options, never from media
-/// options; those instances are shared as well.
+/// One LibVLC for every playback window. A rotated or flipped picture or a subtitle style needs an
+/// instance of its own, since LibVLC 3 reads the transform filter and the subtitle renderer only
+/// from instance options, never from media options; those instances are shared as well.
 /// </summary>
 public sealed class SharedLibVlcService : IDisposable
 {
-    private readonly Dictionary<string, LibVLC> _transformed = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, LibVLC> _instances = new(StringComparer.Ordinal);
 
     public SharedLibVlcService(bool hardwareDecodingPreferred)
     {
@@ -30,24 +30,25 @@ public sealed class SharedLibVlcService : IDisposable
         using var libVlc = new LibVLC("--reset-plugins-cache");
     }
 
-    /// <summary>The instance whose players show the picture with this transform ("0" is none).</summary>
-    internal LibVLC ForTransform(string transform)
+    /// <summary>The instance made with these options; the same options share one, and none is LibVLC.</summary>
+    internal LibVLC ForOptions(IReadOnlyList<string> options)
     {
-        if (transform == "0") return LibVLC;
-        lock (_transformed)
+        if (options.Count == 0) return LibVLC;
+        lock (_instances)
         {
-            if (!_transformed.TryGetValue(transform, out var libVlc))
-                _transformed[transform] = libVlc = new LibVLC("--video-filter=transform", "--transform-type=" + transform);
+            var key = string.Join("\n", options);
+            if (!_instances.TryGetValue(key, out var libVlc))
+                _instances[key] = libVlc = new LibVLC(options.ToArray());
             return libVlc;
         }
     }
 
     public void Dispose()
     {
-        lock (_transformed)
+        lock (_instances)
         {
-            foreach (var libVlc in _transformed.Values) libVlc.Dispose();
-            _transformed.Clear();
+            foreach (var libVlc in _instances.Values) libVlc.Dispose();
+            _instances.Clear();
         }
         LibVLC.Dispose();
     }

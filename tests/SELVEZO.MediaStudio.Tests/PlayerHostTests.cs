@@ -174,6 +174,41 @@ public sealed class PlayerHostTests : IDisposable
     }
 
     [Fact]
+    public void The_subtitle_style_reaches_the_picture_at_each_open()
+    {
+        var file = Make("black.avi", "-f lavfi -i color=black:size=320x240:rate=25:duration=2 -c:v mpeg4");
+        var srt = Path.Combine(_folder, "black.srt");
+        File.WriteAllText(srt, "1\n00:00:00,000 --> 00:00:02,000\nXIN CHÀO\n");
+        var style = SubtitleService.Defaults();
+        using var host = new SessionPlayerHost(_libVlc, _session, () => style);
+        bool red = false, white = false;
+        // The lower half of each frame (BGRA), where the subtitle is.
+        host.MediaPlayerReplaced += (_, _) => Render(host.MediaPlayer, (frame, width) =>
+        {
+            var pixels = new byte[width * 240 * 4];
+            Marshal.Copy(frame, pixels, 0, pixels.Length);
+            for (var i = pixels.Length / 2; i < pixels.Length; i += 4)
+            {
+                red |= pixels[i + 2] > 200 && pixels[i + 1] < 60 && pixels[i] < 60;
+                white |= pixels[i + 2] > 200 && pixels[i + 1] > 200 && pixels[i] > 200;
+            }
+        });
+        // As the window opens a file: the style options and the external subtitle as a slave.
+        void Open() => host.Open(file, Snapshot(), media =>
+        {
+            new SubtitleService().AddStyleOptions(media, style);
+            media.AddSlave(MediaSlaveType.Subtitle, 4, new Uri(srt));
+        });
+
+        Open();
+        Until(() => white);
+        Assert.False(red);
+        style.ColorHex = "#FF0000";
+        Open();
+        Until(() => red);
+    }
+
+    [Fact]
     public void Equalizer_adjustments_and_stereo_mode_reach_the_player()
     {
         var settings = new AppSettings();
@@ -186,8 +221,11 @@ public sealed class PlayerHostTests : IDisposable
             grey = Math.Abs(Marshal.ReadByte(frame, (int)width * 160 + 240) - Marshal.ReadByte(frame, (int)width * 160 + 241)) < 8;
             coloured |= !grey;
         });
+        // Set before the media opens and applied as it starts, before its audio output exists.
+        settings.AudioStereoMode = "Right";
         _host.Open(Clip(), Snapshot(), null);
-        Until(() => player.Volume >= 0 && coloured);
+        effects.ApplyAll();
+        Until(() => player.Volume >= 0 && coloured && player.Channel == AudioOutputChannel.Right);
 
         effects.SetEqualizerBand(3, 6f);
         effects.SetVideoAdjust(new VideoAdjustState(Saturation: 0f, Hue: 30f));
