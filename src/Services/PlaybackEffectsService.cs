@@ -76,27 +76,41 @@ public sealed class PlaybackEffectsService(AppSettings settings, AppSettingsServ
             target.SetAdjustInt(VideoAdjustOption.Enable, 0);
             return;
         }
-        target.SetAdjustInt(VideoAdjustOption.Enable, 1);
+        // The filter is switched on in the video output, so it waits for one.
+        if (target.VoutCount == 0)
+        {
+            RetryOnNextTime(target, ApplyVideoAdjust);
+            return;
+        }
+        // The values go first, so the filter starts with them.
         target.SetAdjustFloat(VideoAdjustOption.Brightness, VideoAdjust.Brightness);
         target.SetAdjustFloat(VideoAdjustOption.Contrast, VideoAdjust.Contrast);
         target.SetAdjustFloat(VideoAdjustOption.Saturation, VideoAdjust.Saturation);
         target.SetAdjustFloat(VideoAdjustOption.Hue, VideoAdjust.Hue);
         target.SetAdjustFloat(VideoAdjustOption.Gamma, VideoAdjust.Gamma);
+        target.SetAdjustInt(VideoAdjustOption.Enable, 1);
     }
 
     private void ApplyStereoMode()
     {
         if (player() is not { } target) return;
-        if (!Enum.TryParse(StereoMode, true, out AudioOutputChannel channel) || channel == AudioOutputChannel.Error
-            || target.SetChannel(channel)) return;
-        // The audio output appears a moment after the media starts, and SetChannel fails until
-        // then, so the next playing time tries again, from the thread pool as LibVLC must not be
-        // called from inside its events.
+        // SetChannel fails until the audio output exists.
+        if (Enum.TryParse(StereoMode, true, out AudioOutputChannel channel) && channel != AudioOutputChannel.Error
+            && !target.SetChannel(channel))
+            RetryOnNextTime(target, ApplyStereoMode);
+    }
+
+    /// <summary>
+    /// The audio and video outputs appear a moment after the media starts, so the next playing
+    /// time tries again, from the thread pool as LibVLC must not be called from inside its events.
+    /// </summary>
+    private static void RetryOnNextTime(MediaPlayer target, Action apply)
+    {
         EventHandler<MediaPlayerTimeChangedEventArgs>? retry = null;
         retry = (_, _) =>
         {
             target.TimeChanged -= retry;
-            ThreadPool.QueueUserWorkItem(_ => ApplyStereoMode());
+            ThreadPool.QueueUserWorkItem(_ => apply());
         };
         target.TimeChanged += retry;
     }

@@ -80,6 +80,7 @@ public sealed class PlayerHostTests : IDisposable
     public void A_snapshot_starts_paused_at_its_position_with_its_volume_mute_and_speed()
     {
         var paused = Next(h => _host.Paused += h);
+        Render(_host.MediaPlayer);
         _host.Open(Clip(), Snapshot(PlaybackRunState.Paused) with { PositionMs = 1000, Volume = 40, IsMuted = true, Speed = 1.5 }, null);
         Wait(paused);
         var player = _host.MediaPlayer;
