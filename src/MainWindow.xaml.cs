@@ -173,7 +173,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
     {
         host.MediaPlayerReplaced += (_, _) =>
         {
-            if (!_isClosing && IsLoaded) VideoView.MediaPlayer = host.MediaPlayer;
+            if (!_isClosing) VideoView.MediaPlayer = host.MediaPlayer;
         };
         host.TimeChanged += Player_TimeChanged;
         host.LengthChanged += Player_LengthChanged;

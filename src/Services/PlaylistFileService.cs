@@ -17,7 +17,8 @@ public sealed class PlaylistFileService
     }
 
     /// <summary>
-    /// The entries in order: URLs as written, paths made absolute against the playlist's folder.
+    /// The entries in order: URLs as written, file: URIs as local paths, other paths made absolute
+    /// against the playlist's folder.
     /// </summary>
     public static IReadOnlyList<string> Read(string path)
     {
@@ -40,9 +41,12 @@ public sealed class PlaylistFileService
             }
 
             if (line.Length == 0) continue;
+            // A file: URI stands for its local path, unescaped.
             entries.Add(MediaOpenPlanner.IsStreamUrl(line)
                 ? line
-                : Path.GetFullPath(Path.Combine(folder, line)));
+                : line.StartsWith("file:", StringComparison.OrdinalIgnoreCase) && Uri.TryCreate(line, UriKind.Absolute, out var uri)
+                    ? uri.LocalPath
+                    : Path.GetFullPath(Path.Combine(folder, line)));
         }
         return entries;
     }

@@ -28,8 +28,14 @@ public sealed class SingleInstanceService : IDisposable
         return false;
     }
 
-    /// <summary>Returns true when the primary copy read the request.</summary>
-    public async Task<bool> ForwardAsync(LaunchRequest request, CancellationToken token)
+    /// <summary>
+    /// Returns true when the primary copy read the request. Runs off the caller's context, since
+    /// the app waits for it on the UI thread.
+    /// </summary>
+    public Task<bool> ForwardAsync(LaunchRequest request, CancellationToken token) =>
+        Task.Run(() => SendAsync(request, token));
+
+    private static async Task<bool> SendAsync(LaunchRequest request, CancellationToken token)
     {
         try
         {

@@ -20,8 +20,18 @@ public class AppStartTests
                 return Task.CompletedTask;
             });
 
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-            Assert.True(await second.ForwardAsync(new LaunchRequest(["/media/a.mp4", "https://example.com/live.m3u8"], true), timeout.Token));
+            // As App.OnStartup forwards: blocking a UI thread whose context runs no posted work.
+            var forwarded = false;
+            var thread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new BlockedUiContext());
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(3));
+                forwarded = second.ForwardAsync(new LaunchRequest(["/media/a.mp4", "https://example.com/live.m3u8"], true), timeout.Token)
+                    .GetAwaiter().GetResult();
+            }) { IsBackground = true };
+            thread.Start();
+            Assert.True(thread.Join(TimeSpan.FromSeconds(10)), "the second copy hangs");
+            Assert.True(forwarded);
             var request = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal(["/media/a.mp4", "https://example.com/live.m3u8"], request.Files);
             Assert.True(request.ForceNewWindow);
@@ -31,6 +41,11 @@ public class AppStartTests
         using var shortWait = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
         Assert.False(await second.ForwardAsync(new LaunchRequest([]), shortWait.Token));
         Assert.True(second.TryBecomePrimary());
+    }
+
+    private sealed class BlockedUiContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
     }
 
     [Fact]
