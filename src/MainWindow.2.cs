@@ -193,13 +193,14 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         ErrorOverlay.Visibility = Visibility.Collapsed;
         _mainSession.Source = url;
         _mainSession.PositionMs = 0;
+        _mainSession.AudioTrackId = _mainSession.SubtitleTrackId = null;
         _mainSession.RunState = PlaybackRunState.Playing;
         _currentSubtitlePath = null;
         SubtitleFileText.Text = "Chưa chọn file";
 
         // The session is filled in before Open so the snapshot passed to the host carries the new
         // source, position zero and the playing state.
-        _mainHost.Open(url, _mainSession.CaptureSnapshot(), AddVideoFilterOptions);
+        _mainHost.Open(url, _mainSession.CaptureSnapshot(), null);
 
         VideoView.Visibility = Visibility.Visible;
         AudioPlaceholder.Visibility = Visibility.Collapsed;
@@ -649,6 +650,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
     {
         if (sender is MenuItem { Tag: int id } && _player.SetAudioTrack(id))
         {
+            _mainSession.AudioTrackId = id;
             ShowOsd("Audio track changed");
         }
     }
@@ -680,6 +682,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         if (sender is MenuItem { Tag: int id })
         {
             _player.SetSpu(id);
+            _mainSession.SubtitleTrackId = id;
             ShowOsd(id < 0 ? "Subtitle: OFF" : "Subtitle track changed");
         }
     }

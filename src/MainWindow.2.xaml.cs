@@ -186,8 +186,6 @@ public partial class MainWindow : Window, IPlaybackWindowShell
             {
                 media.AddSlave(MediaSlaveType.Subtitle, 4, new Uri(_currentSubtitlePath));
             }
-
-            AddVideoFilterOptions(media);
         });
         // Delay is applied after Open so that it targets the player holding the new media.
         _subtitleService.ApplyDelay(_player, _settings.Subtitle);

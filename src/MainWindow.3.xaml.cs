@@ -208,7 +208,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
     private void Deinterlace_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not MenuItem { Tag: string tag } item) return;
-        _deinterlace = tag;
+        _mainHost.Deinterlace = _deinterlace = tag;
         UpdateVideoMenuChecks();
         ShowOsd("Deinterlace: " + item.Header?.ToString());
         // The choice is saved even under DirectShow, so it takes effect after switching engines.
@@ -218,8 +218,8 @@ public partial class MainWindow : Window, IPlaybackWindowShell
             ShowOsd("Deinterlace cần engine VLC");
             return;
         }
-        // Deinterlace options are attached to the media when it opens, so the current file or
-        // stream is reopened to apply them.
+        // The host applies the choice when the media opens, so the current file or stream is
+        // reopened to apply it.
         if (_currentFile != null)
         {
             ReloadCurrentVlcForSubtitleStyle();
@@ -227,22 +227,6 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         }
         if (_currentNetworkUrl != null)
             OpenNetworkUrl(_currentNetworkUrl, null);
-    }
-
-    private void AddVideoFilterOptions(Media media)
-    {
-        if (_deinterlace == "off")
-        {
-            media.AddOption(":deinterlace=0");
-            return;
-        }
-        // "auto" adds no option and leaves the choice to VLC. Any other tag is passed as the
-        // deinterlace mode.
-        if (_deinterlace != "auto")
-        {
-            media.AddOption(":deinterlace=1");
-            media.AddOption(":deinterlace-mode=" + _deinterlace);
-        }
     }
 
     private void UpdateVideoMenuChecks()

@@ -235,7 +235,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         // Replay needs a valid current index; with none it falls through to stopping.
         if (action.Kind == EndActionKind.ReplayCurrent && _playlistIndex >= 0)
         {
-            PlayIndex(_playlistIndex, manualChange: false);
+            PlayIndex(_playlistIndex, manualChange: false, restart: true);
             return;
         }
 
@@ -248,13 +248,13 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         ActiveStop();
     }
 
-    private void PlayIndex(int index, bool manualChange = true)
+    private void PlayIndex(int index, bool manualChange = true, bool restart = false)
     {
         if (_queue.Count == 0) return;
         // Out-of-range indices are clamped rather than rejected, so a stale index still plays the
         // nearest track.
         index = Math.Clamp(index, 0, _queue.Count - 1);
-        OpenMedia(_queue[index].FilePath, manualChange);
+        OpenMedia(_queue[index].FilePath, manualChange, restart);
     }
 
     private void NowPlayingList_MouseDoubleClick(object sender, MouseButtonEventArgs e)

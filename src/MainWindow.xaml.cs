@@ -358,6 +358,8 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         {
             SaveCurrentResumePosition();
             _currentSubtitlePath = null;
+            // The chosen tracks belong to the old source; a reopen of the same one keeps them.
+            _mainSession.AudioTrackId = _mainSession.SubtitleTrackId = null;
             SubtitleFileText.Text = "Chưa chọn file";
         }
 

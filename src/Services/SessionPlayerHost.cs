@@ -1,4 +1,3 @@
-using System.Globalization;
 using LibVLCSharp.Shared;
 using SELVEZO.MediaStudio.Models;
 
@@ -20,7 +19,8 @@ public sealed class SessionPlayerHost : IDisposable
     // Volume and mute wait for the audio output, which starts with its own volume once the audio
     // plays.
     private PlaybackSessionSnapshot? _pendingAudio;
-    // Tracks, and the position of a paused start, wait for the media to start.
+    // The position and tracks wait for the media to start: a :start-time option would apply again
+    // whenever the stopped player plays.
     private PlaybackSessionSnapshot? _pendingStart;
 
     /// <param name="subtitleStyle">The subtitle style, read at every Open.</param>
@@ -37,6 +37,9 @@ public sealed class SessionPlayerHost : IDisposable
 
     /// <summary>"0", "90", "180", "270", "hflip" or "vflip"; takes effect at the next Open.</summary>
     public string Transform { get; set; } = "0";
+
+    /// <summary>"auto" (LibVLC's own choice), "off" or a deinterlace mode; takes effect at the next Open.</summary>
+    public string Deinterlace { get; set; } = "auto";
 
     /// <summary>Raised when a new player takes over, so the window attaches its video view to it.</summary>
     public event EventHandler? MediaPlayerReplaced;
@@ -57,9 +60,11 @@ public sealed class SessionPlayerHost : IDisposable
     public void Open(string source, PlaybackSessionSnapshot snapshot, Action<Media>? configureMedia)
     {
         MediaPlayer.Stop();
-        // The transform filter and the subtitle style live in the LibVLC instance, so a different
-        // one needs a player of the matching instance.
+        // The transform filter, the deinterlace choice and the subtitle style live in the LibVLC
+        // instance, so a different one needs a player of the matching instance.
         var options = Transform == "0" ? new List<string>() : ["--video-filter=transform", "--transform-type=" + Transform];
+        if (Deinterlace != "auto")
+            options.AddRange(Deinterlace == "off" ? ["--deinterlace=0"] : ["--deinterlace=1", "--deinterlace-mode=" + Deinterlace]);
         if (_subtitleStyle is not null) options.AddRange(SubtitleService.StyleOptions(_subtitleStyle()));
         var libVlc = _libVlc.ForOptions(options);
         if (!ReferenceEquals(libVlc, _playerLibVlc))
@@ -87,8 +92,6 @@ public sealed class SessionPlayerHost : IDisposable
             _media = new Media(libVlc, source, isUrl ? FromType.FromLocation : FromType.FromPath);
             // Hardware decoding only without a transform: the filter needs the picture in memory.
             _media.AddOption(_libVlc.HardwareDecodingPreferred && Transform == "0" ? ":avcodec-hw=any" : ":avcodec-hw=none");
-            if (snapshot.PositionMs > 0)
-                _media.AddOption(":start-time=" + (snapshot.PositionMs / 1000.0).ToString(CultureInfo.InvariantCulture));
             if (snapshot.RunState == PlaybackRunState.Paused)
                 _media.AddOption(":start-paused");
             configureMedia?.Invoke(_media);
@@ -167,8 +170,7 @@ public sealed class SessionPlayerHost : IDisposable
             || Interlocked.CompareExchange(ref _pendingStart, null, start) != start) return;
         Later(player, () =>
         {
-            // A paused start reports time 0 until it moves; seeking in place sets the real time.
-            if (paused && start.PositionMs > 0) player.Time = start.PositionMs;
+            if (start.PositionMs > 0) player.Time = start.PositionMs;
             if (start.AudioTrackId is { } audioTrack) player.SetAudioTrack(audioTrack);
             if (start.SubtitleTrackId is { } spu) player.SetSpu(spu);
         });

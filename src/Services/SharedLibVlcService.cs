@@ -3,9 +3,10 @@ using LibVLCSharp.Shared;
 namespace SELVEZO.MediaStudio.Services;
 
 /// <summary>
-/// One LibVLC for every playback window. A rotated or flipped picture or a subtitle style needs an
-/// instance of its own, since LibVLC 3 reads the transform filter and the subtitle renderer only
-/// from instance options, never from media options; those instances are shared as well.
+/// One LibVLC for every playback window. A rotated or flipped picture, a deinterlace choice or a
+/// subtitle style needs an instance of its own, since LibVLC 3 reads the transform filter, the
+/// deinterlacer and the subtitle renderer only from instance options, never from media options;
+/// those instances are shared as well.
 /// </summary>
 public sealed class SharedLibVlcService : IDisposable
 {

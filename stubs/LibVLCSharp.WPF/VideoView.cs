@@ -2,6 +2,7 @@
 // control that draws its LibVLC MediaPlayer's video into a bitmap through LibVLC's video
 // callbacks, so WPF elements laid over it (overlays, hints, the audio view) stay visible and
 // take the mouse.
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
@@ -97,8 +98,14 @@ public class VideoView : Image
         {
             _renderPending = false;
             if (_frame is null) return;
-            if (_bitmap is null || _bitmap.PixelWidth != _width || _bitmap.PixelHeight != _height)
-                Source = _bitmap = new WriteableBitmap(_width, _height, 96, 96, PixelFormats.Bgr32, null);
+            // Frames come at their decoded size; the player's aspect ratio ("16:9"), when set, is
+            // shown through the pixels' width.
+            var dpiX = 96.0;
+            if (_mediaPlayer?.AspectRatio?.Split(':') is [var x, var y] && double.TryParse(x, CultureInfo.InvariantCulture, out var ax)
+                && double.TryParse(y, CultureInfo.InvariantCulture, out var ay) && ax > 0 && ay > 0)
+                dpiX = 96.0 * _width * ay / (_height * ax);
+            if (_bitmap is null || _bitmap.PixelWidth != _width || _bitmap.PixelHeight != _height || _bitmap.DpiX != dpiX)
+                Source = _bitmap = new WriteableBitmap(_width, _height, dpiX, 96, PixelFormats.Bgr32, null);
             _bitmap.WritePixels(new Int32Rect(0, 0, _width, _height), _frame, _width * 4, 0);
         }
     }

@@ -101,17 +101,28 @@ public sealed class PlayerHostTests : IDisposable
     }
 
     [Fact]
-    public void Seeking_and_rate_changes_reach_the_playing_media()
+    public void The_start_position_seeking_and_rate_changes_reach_the_playing_media()
     {
-        var seeked = new TaskCompletionSource();
-        _host.TimeChanged += (_, e) => { if (e.Time >= 1200) seeked.TrySetResult(); };
+        long time = -1;
+        _host.TimeChanged += (_, e) => Interlocked.Exchange(ref time, e.Time);
         var playing = Next(h => _host.Playing += h);
         Render(_host.MediaPlayer);
-        _host.Open(Clip(), Snapshot(), null);
+        _host.Open(Clip(), Snapshot() with { PositionMs = 1000 }, null);
         Wait(playing);
+        Until(() => Interlocked.Read(ref time) >= 1000);
+
+        // Stop, then Play, starts at the beginning, not at the start position again.
+        var stopped = Next(h => _host.Stopped += h);
+        _host.MediaPlayer.Stop();
+        Wait(stopped);
+        Interlocked.Exchange(ref time, -1);
+        _host.MediaPlayer.Play();
+        Until(() => Interlocked.Read(ref time) > 0);
+        Assert.InRange(Interlocked.Read(ref time), 1, 800);
+
         _host.MediaPlayer.Time = 1200;
         _host.MediaPlayer.SetRate(2f);
-        Wait(seeked.Task);
+        Until(() => Interlocked.Read(ref time) >= 1200);
         Assert.Equal(2f, _host.MediaPlayer.Rate);
     }
 
@@ -139,6 +150,29 @@ public sealed class PlayerHostTests : IDisposable
         _host.Transform = "vflip";
         _host.Open(file, Snapshot(), null);
         Assert.True(await topRow.Task.WaitAsync(TimeSpan.FromSeconds(20)) < 64, "the picture is not flipped");
+    }
+
+    [Fact]
+    public void Each_deinterlace_choice_reaches_the_picture()
+    {
+        // Interlaced frames with a white and a black field: woven, the rows alternate; blended,
+        // they turn grey; LibVLC's automatic choice deinterlaces them as flagged.
+        var file = Make("fields.mpg", "-f lavfi -i nullsrc=s=64x64:r=50:d=2,geq=lum='255*mod(N,2)':cb=128:cr=128,tinterlace=interleave_top -c:v mpeg2video -flags +ilme+ildct -top 1");
+        int top = -1, next = -1;
+        _host.MediaPlayerReplaced += (_, _) => Render(_host.MediaPlayer, (frame, width) =>
+            (top, next) = (Marshal.ReadByte(frame, (int)width * 4 * 20 + 128), Marshal.ReadByte(frame, (int)width * 4 * 21 + 128)));
+        foreach (var (choice, shown) in new (string, Func<bool>)[]
+        {
+            ("off", () => Math.Abs(top - next) > 200),
+            ("blend", () => top is > 90 and < 170 && next is > 90 and < 170),
+            ("auto", () => top >= 0 && Math.Abs(top - next) < 40),
+        })
+        {
+            (top, next) = (-1, -1);
+            _host.Deinterlace = choice;
+            _host.Open(file, Snapshot(), null);
+            Until(shown);
+        }
     }
 
     /// <summary>Renders into memory, as a video view would on screen, handing each frame (RV32) over.</summary>
