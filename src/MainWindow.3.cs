@@ -348,6 +348,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
     {
         UpdateModeButtonVisuals();
         AudioVisualizer.StyleMode = _settings.VisualizerStyle;
+        VisualizerStyleNameText.Text = Controls.AudioVisualizer.DisplayName(_settings.VisualizerStyle);
         AudioVisualizer.BackgroundEffectsEnabled = _settings.VisualizerBackgroundEffects;
         AudioVisualizer.FollowCoverColors = _settings.VisualizerFollowCover;
         UpdateArtLayoutForVisualizer();
@@ -400,20 +401,23 @@ public partial class MainWindow : Window, IPlaybackWindowShell
     {
         var screen = SystemParameters.WorkArea;
         var bounds = _windowLayout.CalculateInitial(screen);
-        // Saved bounds are only used when both width and height are stored and positive; a missing
-        // left or top falls back to the computed default, and the result is kept within the
-        // current work area.
-        if (_settings.RememberWindowPosition && _settings.WindowWidth is > 0 && _settings.WindowHeight is > 0)
+        // Saved bounds are only used when both width and height are stored and positive; the size
+        // (and maximized state) follows RememberWindowSize and the position RememberWindowPosition,
+        // a missing or unremembered part falls back to the computed default, and the result is
+        // kept within the current work area.
+        var position = _settings.RememberWindowPosition;
+        var size = _settings.RememberWindowSize;
+        if ((position || size) && _settings.WindowWidth is > 0 && _settings.WindowHeight is > 0)
         {
             bounds = _windowLayout.SanitizeSaved(new WindowBounds(
-                _settings.WindowLeft ?? bounds.Left,
-                _settings.WindowTop ?? bounds.Top,
-                _settings.WindowWidth.Value,
-                _settings.WindowHeight.Value,
+                position ? _settings.WindowLeft ?? bounds.Left : bounds.Left,
+                position ? _settings.WindowTop ?? bounds.Top : bounds.Top,
+                size ? _settings.WindowWidth.Value : bounds.Width,
+                size ? _settings.WindowHeight.Value : bounds.Height,
                 _settings.WindowMaximized), new[] { screen });
         }
         Left = bounds.Left; Top = bounds.Top; Width = bounds.Width; Height = bounds.Height;
-        if (_settings.RememberWindowPosition && _settings.WindowMaximized) WindowState = WindowState.Maximized;
+        if (size && _settings.WindowMaximized) WindowState = WindowState.Maximized;
     }
 
     private void SaveWindowSettings()
@@ -421,7 +425,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         // Bounds are only saved in the normal layout, so sizes from mini, video-only, frame-only
         // or arranged modes are never saved as the window size. The settings are still saved
         // either way.
-        if (!_videoOnly && !_arrangedMinimal && !_miniPlayer && !_frameOnly && _settings.RememberWindowPosition)
+        if (!_videoOnly && !_arrangedMinimal && !_miniPlayer && !_frameOnly && (_settings.RememberWindowPosition || _settings.RememberWindowSize))
         {
             // RestoreBounds gives the normal-state size even while the window is maximized, so
             // un-maximizing next time returns to a sensible size.

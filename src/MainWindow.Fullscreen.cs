@@ -10,6 +10,12 @@ namespace SELVEZO.MediaStudio;
 
 public partial class MainWindow
 {
+    private void VideoOnlyOverlay_MouseEnter(object sender, MouseEventArgs e)
+    {
+        _videoOverlayPointerInside = true;
+        ShowVideoOnlyOverlay();
+    }
+
     private void VideoOnlyOverlay_MouseLeave(object sender, MouseEventArgs e)
     {
         _videoOverlayPointerInside = false;
