@@ -191,9 +191,10 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         _currentTrack = null;
         _lastProbe = null;
         ErrorOverlay.Visibility = Visibility.Collapsed;
+        // The chosen tracks belong to the old source; a reopen of the same one keeps them.
+        if (_mainSession.Source != url) _mainSession.AudioTrackId = _mainSession.SubtitleTrackId = null;
         _mainSession.Source = url;
         _mainSession.PositionMs = 0;
-        _mainSession.AudioTrackId = _mainSession.SubtitleTrackId = null;
         _mainSession.RunState = PlaybackRunState.Playing;
         _currentSubtitlePath = null;
         SubtitleFileText.Text = "Chưa chọn file";
