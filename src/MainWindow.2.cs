@@ -191,8 +191,13 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         _currentTrack = null;
         _lastProbe = null;
         ErrorOverlay.Visibility = Visibility.Collapsed;
-        // The chosen tracks belong to the old source; a reopen of the same one keeps them.
-        if (_mainSession.Source != url) _mainSession.AudioTrackId = _mainSession.SubtitleTrackId = null;
+        // The chosen tracks and the A-B loop belong to the old source; a reopen of the same one
+        // keeps them.
+        if (_mainSession.Source != url)
+        {
+            _mainSession.AudioTrackId = _mainSession.SubtitleTrackId = null;
+            ResetAB();
+        }
         _mainSession.Source = url;
         _mainSession.PositionMs = 0;
         _mainSession.RunState = PlaybackRunState.Playing;

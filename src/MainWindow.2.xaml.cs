@@ -59,6 +59,8 @@ public partial class MainWindow : Window, IPlaybackWindowShell
             return;
         }
 
+        // The stored track would hide the added one at the next reopen.
+        _mainSession.SubtitleTrackId = null;
         _currentSubtitlePath = path;
         SubtitleFileText.Text = Path.GetFileName(path);
         if (_usingDirectShow)
@@ -684,6 +686,8 @@ public partial class MainWindow : Window, IPlaybackWindowShell
             return;
         }
 
+        // The stored track would hide the added one at the next reopen.
+        _mainSession.SubtitleTrackId = null;
         _currentSubtitlePath = dialog.FileName;
         SubtitleFileText.Text = Path.GetFileName(dialog.FileName);
 

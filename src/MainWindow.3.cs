@@ -382,8 +382,10 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         SubtitleDelayBox.Text = (_settings.Subtitle.DelayMicroseconds / 1000).ToString(CultureInfo.InvariantCulture);
         SubtitleSizeSlider.Value = _settings.Subtitle.FontSize;
         SubtitleOffsetSlider.Value = _settings.Subtitle.VerticalOffsetPercent;
-        SubtitleOutlineCheck.IsChecked = _settings.Subtitle.OutlineEnabled;
-        SubtitleShadowCheck.IsChecked = _settings.Subtitle.ShadowEnabled;
+        // Both values are taken first: the outline box's handler writes both from the boxes.
+        var (outline, shadow) = (_settings.Subtitle.OutlineEnabled, _settings.Subtitle.ShadowEnabled);
+        SubtitleOutlineCheck.IsChecked = outline;
+        SubtitleShadowCheck.IsChecked = shadow;
         // A colour value that cannot be parsed leaves the swatch as it was, instead of failing the
         // whole settings refresh.
         try { SubtitleColorSwatch.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(_settings.Subtitle.ColorHex)); } catch { }

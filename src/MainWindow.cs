@@ -215,7 +215,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
     {
         // The sleep-after-queue check fires only on the last item with repeat off; with repeat on
         // the queue never ends, so the timer waits.
-        if (_sleepAfterTrack || (_sleepAfterQueue && _playlistIndex >= _queue.Count - 1 && _playbackState.TrackRepeat == TrackRepeatMode.Off))
+        if (_sleepAfterTrack || (_sleepAfterQueue && _playlistIndex >= _queue.Count - 1 && CurrentRepeat == RepeatChoice.Off))
         {
             CancelSleepTimer();
             ActiveStop();
@@ -225,7 +225,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
 
         // Autoplay being off still lets repeat modes continue, because repeat is an explicit
         // request to keep playing.
-        if (!_settings.AutoplayNext && _playbackState.TrackRepeat == TrackRepeatMode.Off)
+        if (!_settings.AutoplayNext && CurrentRepeat == RepeatChoice.Off)
         {
             ActiveStop();
             return;

@@ -173,7 +173,9 @@ public partial class MainWindow : Window, IPlaybackWindowShell
     {
         host.MediaPlayerReplaced += (_, _) =>
         {
-            if (!_isClosing) VideoView.MediaPlayer = host.MediaPlayer;
+            if (_isClosing) return;
+            VideoView.MediaPlayer = host.MediaPlayer;
+            ApplyVideoSizingMode();
         };
         host.TimeChanged += Player_TimeChanged;
         host.LengthChanged += Player_LengthChanged;

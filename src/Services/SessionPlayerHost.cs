@@ -102,6 +102,9 @@ public sealed class SessionPlayerHost : IDisposable
             _pendingAudio = snapshot;
             _pendingStart = snapshot;
             if (!MediaPlayer.Play()) OnFailed();
+            // The input has read :start-paused; a later option overrides it, so only this first
+            // start is paused and a Play after Stop plays.
+            else if (snapshot.RunState == PlaybackRunState.Paused) _media.AddOption(":no-start-paused");
         }
         catch (Exception)
         {

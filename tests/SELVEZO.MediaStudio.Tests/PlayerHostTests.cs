@@ -98,6 +98,13 @@ public sealed class PlayerHostTests : IDisposable
         _session.IsMuted = true; // as the window mutes: the session first
         player.Mute = true;
         Assert.Equal(1, external);
+
+        // Only the first start is paused: after Stop, one Play plays.
+        var stopped = Next(h => _host.Stopped += h);
+        player.Stop();
+        Wait(stopped);
+        player.Play();
+        Until(() => player.Time > 300 && _session.RunState == PlaybackRunState.Playing);
     }
 
     [Fact]
