@@ -97,8 +97,9 @@ public partial class MainWindow : Window, IPlaybackWindowShell
     {
         // Wheel events from inside scrollable controls are left alone so lists, trees and scroll
         // panes keep their own scrolling; only the rest of the window maps the wheel to seek or
-        // volume.
-        if (FindAncestor<ScrollViewer>(e.OriginalSource as DependencyObject) is not null
+        // volume. The full-screen volume slider has its own wheel handler.
+        if (VideoOnlyVolumeSlider.IsMouseOver
+            || FindAncestor<ScrollViewer>(e.OriginalSource as DependencyObject) is not null
             || FindAncestor<ListBox>(e.OriginalSource as DependencyObject) is not null
             || FindAncestor<TreeView>(e.OriginalSource as DependencyObject) is not null)
         {

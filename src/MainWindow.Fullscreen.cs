@@ -40,6 +40,8 @@ public partial class MainWindow
         UpdateMuteIcons();
         VideoOnlyTitleText.Text = _currentTrack?.DisplayTitle ?? _currentNetworkUrl ?? string.Empty;
         VideoOnlyOverlay.Visibility = Visibility.Visible;
+        // No time event comes while paused, so the overlay's time is brought up to date here.
+        UpdateTimelineUi(ActiveTime, ActiveLength);
         VideoOnlyExitButton.ToolTip = _frameOnly ? "Hiện lại giao diện đầy đủ (Esc / Ctrl+1)" : "Thoát toàn màn hình (Esc)";
 
         if (_frameOnly)
