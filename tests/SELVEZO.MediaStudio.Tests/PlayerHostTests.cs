@@ -37,8 +37,8 @@ public sealed class PlayerHostTests : IDisposable
         return path;
     }
 
-    private string Clip() => Make("clip.avi",
-        "-f lavfi -i testsrc=size=160x120:rate=25:duration=2 -f lavfi -i sine=duration=2 -c:v mpeg4 -c:a mp2");
+    private string Clip(int seconds = 2) => Make("clip.avi",
+        $"-f lavfi -i testsrc=size=160x120:rate=25:duration={seconds} -f lavfi -i sine=duration={seconds} -c:v mpeg4 -c:a mp2");
 
     private PlaybackSessionSnapshot Snapshot(PlaybackRunState state = PlaybackRunState.Playing) =>
         _session.CaptureSnapshot() with { RunState = state };
@@ -166,8 +166,13 @@ public sealed class PlayerHostTests : IDisposable
         // they turn grey; LibVLC's automatic choice deinterlaces them as flagged.
         var file = Make("fields.mpg", "-f lavfi -i nullsrc=s=64x64:r=50:d=2,geq=lum='255*mod(N,2)':cb=128:cr=128,tinterlace=interleave_top -c:v mpeg2video -flags +ilme+ildct -top 1");
         int top = -1, next = -1;
-        _host.MediaPlayerReplaced += (_, _) => Render(_host.MediaPlayer, (frame, width) =>
-            (top, next) = (Marshal.ReadByte(frame, (int)width * 4 * 20 + 128), Marshal.ReadByte(frame, (int)width * 4 * 21 + 128)));
+        // Each choice opens a new player once the old one has stopped; only its own frames count.
+        _host.MediaPlayerReplaced += (_, _) =>
+        {
+            (top, next) = (-1, -1);
+            Render(_host.MediaPlayer, (frame, width) =>
+                (top, next) = (Marshal.ReadByte(frame, (int)width * 4 * 20 + 128), Marshal.ReadByte(frame, (int)width * 4 * 21 + 128)));
+        };
         foreach (var (choice, shown) in new (string, Func<bool>)[]
         {
             ("off", () => Math.Abs(top - next) > 200),
@@ -175,9 +180,9 @@ public sealed class PlayerHostTests : IDisposable
             ("auto", () => top >= 0 && Math.Abs(top - next) < 40),
         })
         {
-            (top, next) = (-1, -1);
             _host.Deinterlace = choice;
-            _host.Open(file, Snapshot(), null);
+            // From the start: a seek into this tiny file lands past its end.
+            _host.Open(file, Snapshot() with { PositionMs = 0 }, null);
             Until(shown);
         }
     }
@@ -265,7 +270,8 @@ public sealed class PlayerHostTests : IDisposable
         });
         // Set before the media opens and applied as it starts, before its audio output exists.
         settings.AudioStereoMode = "Right";
-        _host.Open(Clip(), Snapshot(), null);
+        // Long enough to still be playing on a busy machine when the last change shows.
+        _host.Open(Clip(20), Snapshot(), null);
         effects.ApplyAll();
         Until(() => player.Volume >= 0 && coloured && player.Channel == AudioOutputChannel.Right);
 
