@@ -572,7 +572,15 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         {
             Owner = this
         };
-        if (dialog.ShowDialog() != true)
+        var accepted = dialog.ShowDialog() == true;
+        if (dialog.KLiteStatusChanged)
+        {
+            // A second detection after the dialog picks up an install or removal done from inside
+            // it, whether the dialog ends with OK or not.
+            _kLiteStatus = _kLiteDetector.Detect();
+            RefreshCodecEngine();
+        }
+        if (!accepted)
         {
             return;
         }
@@ -587,13 +595,6 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         // it.
         _libVlcService.HardwareDecodingPreferred = _settings.HardwareDecodingPreferred;
         _settingsService.Save(_settings);
-        if (dialog.KLiteStatusChanged)
-        {
-            // A second detection after the dialog picks up an install or removal done from inside
-            // it.
-            _kLiteStatus = _kLiteDetector.Detect();
-            RefreshCodecEngine();
-        }
         ApplySettingsToUi();
         ApplyRuntimeSettings();
         ApplyVideoSizingMode();

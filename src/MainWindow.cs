@@ -384,9 +384,9 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         var files = _library.GetPlaylistFiles(playlistName);
         _queue.Clear();
         foreach (var file in files) _queue.Add(CreateTrackItem(file));
-        // The queue index is reset and playback state restarted, because the old index does not
-        // refer to the new list.
-        _playlistIndex = -1; _playbackState.OnQueueSessionStarted();
+        // The queue index and the play order's index are reset and playback state restarted,
+        // because the old index does not refer to the new list.
+        _playlistIndex = _playbackState.CurrentIndex = -1; _playbackState.OnQueueSessionStarted();
         _settings.SelectedPlaylistName = playlistName;
         _settingsService.Save(_settings);
         ActivePlaylistTitle.Text = playlistName;

@@ -16,6 +16,8 @@ public sealed record LaunchRequest(IReadOnlyList<string> Files, bool ForceNewWin
             .Where(static a => File.Exists(a)
                 || Directory.Exists(a)
                 || MediaOpenPlanner.IsStreamUrl(a))
+            // Files and folders go on as full paths, so a running copy started elsewhere finds them.
+            .Select(static a => MediaOpenPlanner.IsStreamUrl(a) ? a : Path.GetFullPath(a))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
         return new LaunchRequest(files, forceNewWindow);

@@ -144,10 +144,12 @@ public sealed class PlaybackStateService
             return -1;
         }
 
-        // At the end of the queue, manual next wraps to index 0 whatever the playlist repeat mode.
+        // At the end of the queue, manual next starts a new pass at index 0 whatever the playlist
+        // repeat mode.
         var next = GetNextIndex(queueCount);
         if (next < 0)
         {
+            ResetForNewPlaylistPass(queueCount);
             next = 0;
         }
 

@@ -75,4 +75,17 @@ public class PlaybackOrderTests
         Assert.Equal(2, state.ResolveManualPrevious(3));
         Assert.Equal(-1, state.ResolveManualNext(0));
     }
+
+    [Fact]
+    public void Manual_next_under_shuffle_turned_on_mid_queue_brings_every_track_round_each_pass()
+    {
+        var state = new PlaybackStateService { CurrentIndex = 2, ShuffleEnabled = true };
+        state.ConfigureShuffle(6);
+        var presses = Enumerable.Range(0, 17).Select(_ => state.ResolveManualNext(6)).ToList();
+        // The first pass ends after the five other tracks; each new pass starts at index 0.
+        Assert.Equal([0, 1, 3, 4, 5], presses.Take(5).Order());
+        Assert.Equal((0, 0), (presses[5], presses[11]));
+        Assert.Equal([0, 1, 2, 3, 4, 5], presses.Skip(5).Take(6).Order());
+        Assert.Equal([0, 1, 2, 3, 4, 5], presses.Skip(11).Take(6).Order());
+    }
 }
