@@ -313,7 +313,10 @@ public partial class MainWindow : Window, IPlaybackWindowShell
             }
             else
             {
-                _player.AspectRatio = null;
+                // LibVLC keeps a picture turned by 90 or 270 degrees in the source's frame, so Fit
+                // gives it the turned shape once the player knows the size.
+                uint w = 0, h = 0;
+                _player.AspectRatio = _rotation is "90" or "270" && _player.Size(0, ref w, ref h) && w > 0 && h > 0 ? $"{h}:{w}" : null;
             }
             FitMenuItem.IsChecked = _settings.VideoSizingMode.Equals("Fit", StringComparison.OrdinalIgnoreCase);
             FillMenuItem.IsChecked = !FitMenuItem.IsChecked;

@@ -185,6 +185,10 @@ public partial class MainWindow : Window, IPlaybackWindowShell
             AudioVisualizer.SetPlaybackActive(true);
             ApplyPendingResumePosition();
             _effects.ApplyAll();
+            // A Play after Stop starts a new input, with no subtitle delay of its own.
+            _subtitleService.ApplyDelay(_player, _settings.Subtitle);
+            // The size is known now, for a turned picture's shape.
+            ApplyVideoSizingMode();
         });
         host.Paused += (_, _) => PostUi(() =>
         {

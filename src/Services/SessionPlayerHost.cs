@@ -20,7 +20,8 @@ public sealed class SessionPlayerHost : IDisposable
     // plays.
     private PlaybackSessionSnapshot? _pendingAudio;
     // The position and tracks wait for the media to start: a :start-time option would apply again
-    // whenever the stopped player plays.
+    // whenever the stopped player plays. A Play after Stop starts a new input with its own default
+    // tracks, so a Stop arms the session's tracks again, from the start.
     private PlaybackSessionSnapshot? _pendingStart;
 
     /// <param name="subtitleStyle">The subtitle style, read at every Open.</param>
@@ -137,6 +138,8 @@ public sealed class SessionPlayerHost : IDisposable
         player.Stopped += (_, _) =>
         {
             _session.RunState = PlaybackRunState.Stopped;
+            // Open's own Stop comes first, and its snapshot then takes the place of this one.
+            _pendingStart = _session.CaptureSnapshot() with { PositionMs = 0 };
             Stopped?.Invoke(this, EventArgs.Empty);
         };
         player.EndReached += (_, _) =>

@@ -27,10 +27,11 @@ public sealed class SubtitleService
         options.Add("--freetype-outline-thickness=" + (settings.OutlineEnabled ? "4" : "0"));
         options.Add("--freetype-shadow-opacity=" + (settings.ShadowEnabled ? "128" : "0"));
         // The margin is in pixels; the percentage is taken of a 1080-line picture, and Center lifts
-        // bottom-placed text by half of it.
+        // bottom-placed text by half of it. LibVLC moves text up by the margin, so top-placed text
+        // takes it negative to move away from its edge.
         var percent = settings.VerticalOffsetPercent + (settings.VerticalAlignment == "Center" ? 50 : 0);
         if (percent > 0)
-            options.Add("--sub-margin=" + ((int)Math.Round(percent * 10.8)).ToString(CultureInfo.InvariantCulture));
+            options.Add("--sub-margin=" + ((int)Math.Round(percent * 10.8) * (settings.VerticalAlignment == "Top" ? -1 : 1)).ToString(CultureInfo.InvariantCulture));
         return options;
     }
 

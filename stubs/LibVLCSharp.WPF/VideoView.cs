@@ -25,6 +25,7 @@ public class VideoView : Image
     private byte[]? _frame;
     private GCHandle _frameHandle;
     private int _width, _height;
+    private double _shapeWidth, _shapeHeight;
     private bool _renderPending;
 
     public VideoView()
@@ -61,6 +62,7 @@ public class VideoView : Image
             FreeFrame();
             _width = (int)width;
             _height = (int)height;
+            _shapeWidth = 0;
             _frame = new byte[pitches * lines];
             _frameHandle = GCHandle.Alloc(_frame, GCHandleType.Pinned);
         }
@@ -94,20 +96,32 @@ public class VideoView : Image
 
     private void Render()
     {
+        // Frames may be padded, with the picture stretched to fill them, and their pixels are
+        // square: the video track's display shape is what is shown. It is known once the track's
+        // first picture is decoded, and kept until the next format.
+        if (_shapeWidth <= 0) (_shapeWidth, _shapeHeight) = TrackShape();
         lock (_frameGate)
         {
             _renderPending = false;
             if (_frame is null) return;
-            // Frames come at their decoded size; the player's aspect ratio ("16:9"), when set, is
-            // shown through the pixels' width.
-            var dpiX = 96.0;
-            if (_mediaPlayer?.AspectRatio?.Split(':') is [var x, var y] && double.TryParse(x, CultureInfo.InvariantCulture, out var ax)
-                && double.TryParse(y, CultureInfo.InvariantCulture, out var ay) && ax > 0 && ay > 0)
-                dpiX = 96.0 * _width * ay / (_height * ax);
+            // Frames come at their decoded size; the player's aspect ratio ("16:9"), when set, or
+            // else the track's shape, is shown through the pixels' width.
+            var (ax, ay) = _shapeWidth > 0 ? (_shapeWidth, _shapeHeight) : (_width, _height);
+            if (_mediaPlayer?.AspectRatio?.Split(':') is [var x, var y] && double.TryParse(x, CultureInfo.InvariantCulture, out var px)
+                && double.TryParse(y, CultureInfo.InvariantCulture, out var py) && px > 0 && py > 0)
+                (ax, ay) = (px, py);
+            var dpiX = 96.0 * _width * ay / (_height * ax);
             if (_bitmap is null || _bitmap.PixelWidth != _width || _bitmap.PixelHeight != _height || _bitmap.DpiX != dpiX)
                 Source = _bitmap = new WriteableBitmap(_width, _height, dpiX, 96, PixelFormats.Bgr32, null);
             _bitmap.WritePixels(new Int32Rect(0, 0, _width, _height), _frame, _width * 4, 0);
         }
+    }
+
+    private (double Width, double Height) TrackShape()
+    {
+        using var media = _mediaPlayer?.Media;
+        var video = media?.Tracks.FirstOrDefault(t => t.TrackType == TrackType.Video).Data.Video;
+        return video is { Width: > 0, Height: > 0 } v ? (v.Width * (double)Math.Max(1u, v.SarNum), v.Height * (double)Math.Max(1u, v.SarDen)) : (0, 0);
     }
 
     private void FreeFrame()

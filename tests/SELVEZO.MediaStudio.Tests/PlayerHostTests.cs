@@ -134,6 +134,27 @@ public sealed class PlayerHostTests : IDisposable
     }
 
     [Fact]
+    public void Stop_then_play_keeps_the_chosen_audio_track()
+    {
+        var file = Make("two.mkv", "-f lavfi -i sine=frequency=440:duration=4 -f lavfi -i sine=frequency=880:duration=4 -map 0 -map 1 -c:a mp2");
+        var playing = Next(h => _host.Playing += h);
+        _host.Open(file, Snapshot(), null);
+        Wait(playing);
+        var player = _host.MediaPlayer;
+        Until(() => player.AudioTrackCount == 3); // "Disable" and the two tracks
+        // As AudioTrack_Click chooses it: on the player and in the session.
+        var second = player.AudioTrackDescription[2].Id;
+        Assert.True(player.SetAudioTrack(second));
+        _session.AudioTrackId = second;
+
+        var stopped = Next(h => _host.Stopped += h);
+        player.Stop();
+        Wait(stopped);
+        player.Play();
+        Until(() => player.AudioTrack == second);
+    }
+
+    [Fact]
     public void A_missing_file_or_a_disc_that_cannot_open_fails()
     {
         var failures = 0;

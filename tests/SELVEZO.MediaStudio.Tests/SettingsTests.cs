@@ -66,4 +66,12 @@ public sealed class SettingsTests : IDisposable
         Assert.Equal(10, settings.SeekStepSeconds);
         Assert.Equal(["a.mp4"], settings.RecentFiles);
     }
+
+    [Fact]
+    public void The_subtitle_offset_moves_text_away_from_its_edge()
+    {
+        string Margin(string place) => SubtitleService.StyleOptions(new SubtitleSettings { VerticalAlignment = place, VerticalOffsetPercent = 10 })
+            .Single(o => o.StartsWith("--sub-margin="));
+        Assert.Equal(("--sub-margin=108", "--sub-margin=-108"), (Margin("Bottom"), Margin("Top")));
+    }
 }
