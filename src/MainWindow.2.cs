@@ -387,8 +387,9 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         if (dialog.ShowDialog(this) == true)
         {
             // overwrite is true because the save dialog already asked before replacing an existing
-            // file; I/O errors are not caught here.
-            File.Copy(_currentFile, dialog.FileName, overwrite: true);
+            // file; a locked target, a full disk or the playing file itself is reported.
+            try { File.Copy(_currentFile, dialog.FileName, overwrite: true); }
+            catch (Exception ex) { MessageBox.Show(this, ex.Message, "Lưu bản sao", MessageBoxButton.OK, MessageBoxImage.Warning); }
         }
     }
 

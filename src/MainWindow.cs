@@ -346,28 +346,31 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         // The selection is read before the list is cleared, because Clear drops the current
         // SelectedItem.
         var desired = selectName ?? (SavedPlaylistsList.SelectedItem as MediaPlaylist)?.Name ?? "Liked";
+        _reloadingPlaylists = true;
         _savedPlaylists.Clear();
         foreach (var playlist in _library.Data.Playlists) _savedPlaylists.Add(playlist);
         var selection = _savedPlaylists.FirstOrDefault(p => string.Equals(p.Name, desired, StringComparison.OrdinalIgnoreCase))
             ?? _savedPlaylists.FirstOrDefault();
         SavedPlaylistsList.SelectedItem = selection;
         ActivePlaylistCombo.SelectedItem = _savedPlaylists.FirstOrDefault(p => string.Equals(p.Name, _settings.SelectedPlaylistName, StringComparison.OrdinalIgnoreCase));
+        _reloadingPlaylists = false;
         RefreshSavedPlaylistTracks();
     }
 
     private void SavedPlaylistsList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         RefreshSavedPlaylistTracks();
-        // Selection changes fired while the window is still loading only refresh the track list;
-        // opening a playlist then would replace the restored queue.
-        if (!IsLoaded) return;
+        // Selection changes fired while the window is still loading, or while the lists are
+        // reloaded after a playlist is created or deleted, only refresh the track list; opening a
+        // playlist then would replace the current queue.
+        if (!IsLoaded || _reloadingPlaylists) return;
         if (SavedPlaylistsList.SelectedItem is not MediaPlaylist playlist) return;
         OpenSavedPlaylist(playlist);
     }
 
     private void ActivePlaylistCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (!IsLoaded || ActivePlaylistCombo.SelectedItem is not MediaPlaylist playlist) return;
+        if (!IsLoaded || _reloadingPlaylists || ActivePlaylistCombo.SelectedItem is not MediaPlaylist playlist) return;
         LoadPlaylistIntoNowPlaying(playlist.Name);
         SideTabs.SelectedIndex = 0;
     }

@@ -106,15 +106,18 @@ namespace SELVEZO.MediaStudio.Playback
 
         public bool Open(string path)
         {
-            Active = Preference == Models.PlaybackEnginePreference.DirectShow &&
-                     Fallback?.IsAvailable == true ? Fallback : Primary;
-            // If the preferred fallback engine fails to open, it is tried once more before giving
-            // up.
+            var next = Preference == Models.PlaybackEnginePreference.DirectShow &&
+                       Fallback?.IsAvailable == true ? Fallback : Primary;
+            // The engine being left is stopped, so its file does not play on beside the new one.
+            if (!ReferenceEquals(Active, next)) Active.Stop();
+            Active = next;
+            // If the preferred fallback engine fails to open, the primary engine is tried before
+            // giving up.
             if (Active.Open(path)) return true;
             if (Preference == Models.PlaybackEnginePreference.DirectShow &&
                 Fallback?.IsAvailable == true)
             {
-                Active = Fallback;
+                Active = Primary;
                 return Active.Open(path);
             }
             return false;

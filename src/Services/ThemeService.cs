@@ -129,13 +129,15 @@ public sealed class ThemeService
         Set(resources, "HoverBrush", dark ? Hex(DarkHover) : Hex(Mix(text, surface, 0.93)));
         Set(resources, "TrackBrush", dark ? Hex(DarkTrack) : Hex(Mix(text, surface, 0.82)));
         Set(resources, "MenuBrush", dark ? Hex(DarkSurface) : t.Surface);
-        Set(resources, "InputBrush", dark ? Hex(DarkBg) : "#FFFFFF");
+        Set(resources, "InputBrush", dark ? Hex(DarkBg) : t.Surface);
         Set(resources, "ChromeBrush", dark ? "#121419" : t.Surface);
         // Rec. 709 luminance of the accent picks dark or white text on accent fills; above 0.62 is
         // treated as a light accent.
         Set(resources, "OnAccentBrush", Luminance(accent) > 0.62 ? "#15171C" : "#FFFFFF");
-        // These include an alpha byte (#AARRGGBB), so the overlay is slightly translucent.
-        Set(resources, "OverlayBrush", dark ? "#E6101217" : "#EAFFFFFF");
+        // These include an alpha byte (#AARRGGBB), so the overlay is slightly translucent; in
+        // light mode it takes the palette's surface, as the input brush does, so the text on it
+        // keeps its contrast.
+        Set(resources, "OverlayBrush", dark ? "#E6101217" : "#EA" + t.Surface[1..]);
         // Stored as a plain bool so IsDark can read the current mode back from the same
         // dictionary.
         resources["IsDarkTheme"] = dark;

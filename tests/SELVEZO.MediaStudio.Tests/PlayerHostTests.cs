@@ -310,4 +310,43 @@ public sealed class PlayerHostTests : IDisposable
 
     [Fact]
     public void The_plugin_cache_builds() => SharedLibVlcService.BuildPluginCache();
+
+    [Fact]
+    public void The_engine_coordinator_stops_the_engine_it_leaves_and_opens_on_LibVLC_when_DirectShow_fails()
+    {
+        using var player = new MediaPlayer(_libVlc.LibVLC);
+        var primary = new LibVlcPlaybackEngine(_libVlc.LibVLC, player);
+        var tone = Make("tone.wav", "-f lavfi -i sine=duration=10");
+        var coordinator = new PlaybackEngineCoordinator(primary, new DirectShowDouble(opens: false)) { Preference = PlaybackEnginePreference.DirectShow };
+        Assert.True(coordinator.Open(tone));
+        Assert.Same(primary, coordinator.Active);
+
+        var playing = Next(h => primary.Playing += h);
+        primary.Play();
+        Wait(playing);
+        coordinator = new PlaybackEngineCoordinator(primary, new DirectShowDouble(opens: true)) { Preference = PlaybackEnginePreference.DirectShow };
+        Assert.True(coordinator.Open(tone));
+        Assert.False(primary.IsPlaying);
+    }
+
+    /// <summary>An available DirectShow engine whose Open gives the set answer.</summary>
+    private sealed class DirectShowDouble(bool opens) : IPlaybackEngine
+    {
+        public string Name => "DirectShow";
+        public bool IsAvailable => true;
+        public bool IsPlaying => false;
+        public long Time { get; set; }
+        public long Length => 0;
+        public int Volume { get; set; }
+#pragma warning disable CS0067
+        public event EventHandler? Playing, Paused, Stopped, EndReached;
+        public event EventHandler<string>? Failed;
+#pragma warning restore CS0067
+        public bool Open(string path) => opens;
+        public void Play() { }
+        public void Pause() { }
+        public void Stop() { }
+        public bool SetRate(float rate) => false;
+        public void Dispose() { }
+    }
 }
