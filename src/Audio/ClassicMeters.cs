@@ -36,7 +36,7 @@ public static class ClassicMeters
             frame.PeakLevel = peak;
 
             // first rising zero crossing after the search start keeps the waveform steady
-            int alignEnd = len - 1024 - 512, alignStart = alignEnd;
+            int alignStart = len - 1024 - 512;
             // Searches at most 512 samples; with no rising crossing the fixed start is kept.
             for (int i = alignStart + 1; i < len - 1024; i++)
             {

@@ -69,7 +69,7 @@ public sealed class SpectrumEngine
 
         // Hz per FFT bin, e.g. 48000 / 4096 is about 11.7 Hz.
         double bin = (double)sampleRate / n;
-        fMax = (float)Math.Min((float)fMax, sampleRate / 2d - bin); // at most one bin below Nyquist
+        fMax = (float)Math.Min(fMax, sampleRate / 2d - bin); // at most one bin below Nyquist
         // Hann halves the coherent gain, so a full-scale sine maps near 0 dB.
         double gain = 2d / (n * 0.5); // Hann-window amplitude normalization
 

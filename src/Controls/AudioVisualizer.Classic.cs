@@ -135,7 +135,7 @@ public partial class AudioVisualizer
         var cellH = r.Height / ClassicRows;
         // The lit width is the cell pitch minus a gap of 24% (at least 1 DIP), and it is never
         // below 1 DIP. A 10-DIP pitch gives an 8-DIP bar.
-        var wg = Math.Max(1.0, cs - Math.Max(1.0, cs * 0.24));
+        var litWidth = Math.Max(1.0, cs - Math.Max(1.0, cs * 0.24));
         for (var i = 0; i < ClassicCols; i++)
         {
             // This spreads 38 columns over the 64 bands, so some bands are skipped: column 1 maps
@@ -145,11 +145,11 @@ public partial class AudioVisualizer
             // The level is rounded to whole rows, so the bar steps cell by cell like an LED board.
             // A level of 0.5 lights 8 of the 16 rows.
             var lit = (int)Math.Round(Math.Clamp(f.Levels[band], 0f, 1f) * ClassicRows);
-            if (lit > 0) dc.DrawRectangle(_classicBarBrush, null, new Rect(x, r.Bottom - lit * cellH, wg, lit * cellH));
+            if (lit > 0) dc.DrawRectangle(_classicBarBrush, null, new Rect(x, r.Bottom - lit * cellH, litWidth, lit * cellH));
             var peakRow = (int)Math.Round(_barPeaks[band] * ClassicRows);
             // The peak marker is 42% of a cell high (at least 1 DIP). It sits at the bottom of the
             // peak row, just above the top lit cell.
-            if (peakRow > 0) dc.DrawRectangle(_classicPeakBrush, null, new Rect(x, r.Bottom - peakRow * cellH, wg, Math.Max(1.0, cellH * 0.42)));
+            if (peakRow > 0) dc.DrawRectangle(_classicPeakBrush, null, new Rect(x, r.Bottom - peakRow * cellH, litWidth, Math.Max(1.0, cellH * 0.42)));
         }
         // The row-gap tile is drawn over the bars, so the dark lines appear above both lit and
         // unlit cells.
@@ -163,28 +163,28 @@ public partial class AudioVisualizer
         // The static board is drawn only on the surface pass, so the glow layer blurs only the lit
         // dots.
         if (!glow) dc.DrawDrawing(_classicStatic!);
-        var band = _classicInner;
+        var screen = _classicInner;
         var n = VfdFrequencies.Length;
-        var cellW = band.Width / n;
-        var cellH = band.Height / VfdRows;
+        var cellW = screen.Width / n;
+        var cellH = screen.Height / VfdRows;
         var w = cellW * 0.6;
         var h = Math.Max(1.5, cellH * 0.62);
         for (var i = 0; i < n; i++)
         {
-            var band0 = VfdBand(VfdFrequencies[i]);
+            var band = VfdBand(VfdFrequencies[i]);
             // Each column averages its band with the two neighbours, clamped at the array ends, so
             // that a single noisy band does not light a whole column.
-            var levelRows = (int)Math.Round(Math.Clamp((f.Levels[Math.Max(0, band0 - 1)] + f.Levels[band0] + f.Levels[Math.Min(BandCount - 1, band0 + 1)]) / 3f, 0f, 1f) * VfdRows);
+            var levelRows = (int)Math.Round(Math.Clamp((f.Levels[Math.Max(0, band - 1)] + f.Levels[band] + f.Levels[Math.Min(BandCount - 1, band + 1)]) / 3f, 0f, 1f) * VfdRows);
             // The peak uses the highest of the three neighbouring bands. The -1 turns a row count
             // into a row index, and -1 means "no peak dot", which no row matches.
-            var peakRow = Math.Clamp((int)Math.Round(Math.Max(_barPeaks[band0], Math.Max(_barPeaks[Math.Max(0, band0 - 1)], _barPeaks[Math.Min(BandCount - 1, band0 + 1)])) * VfdRows) - 1, -1, VfdRows - 1);
-            var x = band.X + i * cellW + (cellW - w) / 2.0;
+            var peakRow = Math.Clamp((int)Math.Round(Math.Max(_barPeaks[band], Math.Max(_barPeaks[Math.Max(0, band - 1)], _barPeaks[Math.Min(BandCount - 1, band + 1)])) * VfdRows) - 1, -1, VfdRows - 1);
+            var x = screen.X + i * cellW + (cellW - w) / 2.0;
             for (var row = 0; row < VfdRows; row++)
             {
                 // A row is drawn when it is lit or when it is the peak row. Unlit rows are left to
                 // the ghost dots in the static board.
                 if (row >= levelRows && row != peakRow) continue;
-                var cell = new Rect(x, band.Bottom - (row + 1) * cellH + (cellH - h) / 2.0, w, h);
+                var cell = new Rect(x, screen.Bottom - (row + 1) * cellH + (cellH - h) / 2.0, w, h);
                 // Rows 13 to 15 (the top three of 16) use the hot colour, matching the ghost
                 // colouring in BuildVfd.
                 dc.DrawRectangle(row >= 13 ? _vfdHot : _vfdLit, null, cell);
@@ -418,16 +418,16 @@ public partial class AudioVisualizer
             var columns = VfdFrequencies.Length;
             var cellW = screen.Width / columns;
             var cellH = screen.Height / VfdRows;
-            var cellBar = cellW * 0.6;
-            var cellH2 = Math.Max(1.5, cellH * 0.62);
+            var dotWidth = cellW * 0.6;
+            var dotHeight = Math.Max(1.5, cellH * 0.62);
 
             for (var fi = 0; fi < columns; fi++)
             {
-                var cellX = screen.X + fi * cellW + (cellW - cellBar) / 2;
+                var cellX = screen.X + fi * cellW + (cellW - dotWidth) / 2;
                 // The dot geometry here must match RenderVfd exactly; otherwise the lit dots would
                 // not cover their ghosts.
                 for (var row = 0; row < VfdRows; row++)
-                    dc.DrawRectangle(row >= 13 ? hotGhost : litGhost, null, new Rect(cellX, screen.Bottom - (row + 1) * cellH + (cellH - cellH2) / 2, cellBar, cellH2));
+                    dc.DrawRectangle(row >= 13 ? hotGhost : litGhost, null, new Rect(cellX, screen.Bottom - (row + 1) * cellH + (cellH - dotHeight) / 2, dotWidth, dotHeight));
 
                 var hz = VfdFrequencies[fi];
                 // Thousands are shown as "K" with integer division: 16000 becomes "16K" and 1000
@@ -486,13 +486,13 @@ public partial class AudioVisualizer
         {
         for (var i = 0; i < 2; i++)
         {
-            var frame1 = full[i];
+            var frameRect = full[i];
             var face = _vuFaces[i];
             var pivot = _vuPivots[i];
             // This uses the same angle formula as RenderVu. A scale position of 0 is the left end,
             // -47°.
             Point Arm(double pos, double rad) => new(pivot.X + Math.Sin((-47 + 94 * pos) * Math.PI / 180) * rad, pivot.Y - Math.Cos((-47 + 94 * pos) * Math.PI / 180) * rad);
-            dc.DrawRoundedRectangle(frame, Freeze(new Pen(Solid(70, 64, 58), 1)), frame1, 10, 10);                       // the cast frame + hairline edge
+            dc.DrawRoundedRectangle(frame, Freeze(new Pen(Solid(70, 64, 58), 1)), frameRect, 10, 10);                       // the cast frame + hairline edge
             dc.DrawRoundedRectangle(faceGradient, Freeze(new Pen(Solid(110, 92, 60), 1)), face, 6, 6);                          // warm back-lit dial
 
             // Scale: a dark arc from -20 to 0, a heavier red arc from 0 to +3, ticks and numbers along it.

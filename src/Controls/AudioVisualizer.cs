@@ -89,9 +89,9 @@ public partial class AudioVisualizer
         };
         Unloaded += (_, _) => StopRendering();
         IsVisibleChanged += (_, _) => UpdateRenderingSubscription();
-        // Despite the name, the brushes rebuilt here do not use the size. The classic caches
-        // detect size changes on their own in EnsureClassicCache.
-        SizeChanged += (_, _) => RebuildSizeDependentBrushes();
+        // The brushes rebuilt here do not use the size. The classic caches detect size changes
+        // on their own in EnsureClassicCache.
+        SizeChanged += (_, _) => RebuildPaletteBrushes();
     }
 
     /// <summary>
@@ -261,7 +261,7 @@ public partial class AudioVisualizer
         RebuildBarBrushCache();
         // The wave brushes and pens depend on the palette, so they must be rebuilt after every
         // palette change.
-        RebuildSizeDependentBrushes();
+        RebuildPaletteBrushes();
     }
 
     /// <summary>
@@ -317,7 +317,7 @@ public partial class AudioVisualizer
     }
 
     /// <summary>Rebuilds the palette gradients, line pens and masks. Render-thread only.</summary>
-    private void RebuildSizeDependentBrushes()
+    private void RebuildPaletteBrushes()
     {
         // The alpha cache is keyed by brush instance, so old entries would never be reused.
         _alphaBrushes.Clear();

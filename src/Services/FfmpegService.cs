@@ -21,10 +21,8 @@ public sealed class FfmpegService
 
     public FfmpegService()
     {
-        string baseDirectory = AppContext.BaseDirectory;
-
         FfmpegPath = Path.Combine(
-            baseDirectory,
+            AppContext.BaseDirectory,
             "Tools",
             "ffmpeg",
             "bin",

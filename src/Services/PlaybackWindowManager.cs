@@ -161,9 +161,9 @@ public sealed class PlaybackWindowManager : IDisposable
         if (forceNewWindow)
         {
             MainWindow? first = null;
-            foreach (var extra in files)
+            foreach (var file in files)
             {
-                var w = OpenSecondary(extra);
+                var w = OpenSecondary(file);
                 first ??= w;
             }
             // With an empty list first stays null even though the return type is non-nullable.

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Media;
-using WinMediaApplication = System.Windows.Application;
+using WpfApplication = System.Windows.Application;
 
 namespace SELVEZO.MediaStudio.Services;
 
@@ -187,8 +187,8 @@ public sealed class ThemeService
     /// </summary>
     private static void ApplyTitleBars(bool dark)
     {
-        if (WinMediaApplication.Current == null) return;
-        foreach (object item in WinMediaApplication.Current.Windows)
+        if (WpfApplication.Current == null) return;
+        foreach (object item in WpfApplication.Current.Windows)
             ApplyTitleBar((Window)item, dark);
     }
 

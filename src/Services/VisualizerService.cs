@@ -66,9 +66,8 @@ namespace SELVEZO.MediaStudio.Services
                         double sum = 0;
                         for (var c = 0; c < format.Channels; c++)
                         {
-                            var s = BitConverter.ToSingle(
+                            sum += BitConverter.ToSingle(
                                 e.Buffer, (i * format.Channels + c) * 4);
-                            sum += s;
                         }
                         mono[i] = (float)(sum / format.Channels);
                     }
@@ -81,9 +80,8 @@ namespace SELVEZO.MediaStudio.Services
                         double sum = 0;
                         for (var c = 0; c < format.Channels; c++)
                         {
-                            var s = BitConverter.ToInt16(
+                            sum += BitConverter.ToInt16(
                                 e.Buffer, (i * format.Channels + c) * 2) / 32768f;
-                            sum += s;
                         }
                         mono[i] = (float)(sum / format.Channels);
                     }
@@ -132,8 +130,7 @@ namespace SELVEZO.MediaStudio.Services
                 }
 
                 // The span is copied because the caller may reuse its buffer after this call.
-                var snapshot = raw.ToArray();
-                _recent.Enqueue(snapshot);
+                _recent.Enqueue(raw.ToArray());
                 while (_recent.Count > 3) _recent.Dequeue();
 
                 for (var i = 0; i < _smoothed.Length; i++)
