@@ -8,7 +8,7 @@ public partial class MainWindow
 
     private static readonly string MediaFilter = Services.MediaFormats.OpenDialogFilter;
 
-    internal static DoubleAnimation ft(
+    internal static DoubleAnimation CreateLoopingAnimation(
         double from, double to, double seconds, bool reverse, double delay = 0)
     {
         // Repeats forever with a sine ease, so the fade loops without a hard jump; with reverse

@@ -436,7 +436,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         {
             try
             {
-                probe = await _probe.ProbeAsync(_currentFile);
+                probe = await _ffmpeg.ProbeAsync(_currentFile);
             }
             catch
             {

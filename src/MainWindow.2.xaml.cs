@@ -522,7 +522,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         var all = System.Enum.GetValues<VisualizerStyle>();
 
         // These separators carry the group name in Tag so the menu style can show a header.
-        void Add(string header) => menu.Items.Add(new Separator { Tag = header });
+        void AddGroupHeader(string header) => menu.Items.Add(new Separator { Tag = header });
         void AddStyle(VisualizerStyle st)
         {
             var item = new MenuItem
@@ -536,14 +536,14 @@ public partial class MainWindow : Window, IPlaybackWindowShell
             menu.Items.Add(item);
         }
 
-        Add("Cổ điển");
+        AddGroupHeader("Cổ điển");
         foreach (VisualizerStyle st in all.Where(AudioVisualizer.IsClassic))
         {
             AddStyle(st);
         }
 
         menu.Items.Add(new Separator());
-        Add("Hiện đại");
+        AddGroupHeader("Hiện đại");
         foreach (VisualizerStyle st in all.Where(st => !AudioVisualizer.IsClassic(st)))
         {
             AddStyle(st);

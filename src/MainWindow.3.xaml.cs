@@ -32,7 +32,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         // Selecting a different combo item re-enters this method through the selection handler,
         // which applies the rate. The flag carries the announce choice through that call, and
         // returning here avoids applying the rate twice.
-        if (match != null && SpeedCombo.SelectedItem != (object)match)
+        if (match != null && SpeedCombo.SelectedItem != match)
         {
             _suppressSpeedOsd = !announce;
             try { SpeedCombo.SelectedItem = match; }
@@ -514,13 +514,13 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         if (!_frameOnly || WindowState != WindowState.Normal) return HTNOWHERE;
         // The band is 8 DIPs wide on each side. At a corner both flags are true, so the corner
         // checks must come before the single-edge checks.
-        const double o = 8;
+        const double edgeBand = 8;
         var w = VideoOverlayRoot.ActualWidth;
         var h = VideoOverlayRoot.ActualHeight;
-        var left = p.X < o;
-        var right = p.X > w - o;
-        var top = p.Y < o;
-        var bottom = p.Y > h - o;
+        var left = p.X < edgeBand;
+        var right = p.X > w - edgeBand;
+        var top = p.Y < edgeBand;
+        var bottom = p.Y > h - edgeBand;
         if (top && left) return HTTOPLEFT;
         if (top && right) return HTTOPRIGHT;
         if (bottom && left) return HTBOTTOMLEFT;
@@ -568,8 +568,8 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         _singleClickTimer?.Stop();
         _frameDragStart = null;
         _frameDragMode = mode;
-        _frameDragCursor0 = CursorDip();
-        _frameDragBounds0 = new Rect(Left, Top, ActualWidth, ActualHeight);
+        _frameDragStartCursor = CursorDip();
+        _frameDragStartBounds = new Rect(Left, Top, ActualWidth, ActualHeight);
         // Capturing the mouse keeps move events coming when the cursor leaves the overlay during a
         // fast drag or a shrink.
         VideoOverlayRoot.CaptureMouse();
@@ -600,9 +600,9 @@ public partial class MainWindow : Window, IPlaybackWindowShell
     private void ApplyWindowDrag()
     {
         var now = CursorDip();
-        var dx = now.X - _frameDragCursor0.X;
-        var dy = now.Y - _frameDragCursor0.Y;
-        var b = _frameDragBounds0;
+        var dx = now.X - _frameDragStartCursor.X;
+        var dy = now.Y - _frameDragStartCursor.Y;
+        var b = _frameDragStartBounds;
         // Moving shifts the window by the cursor's offset from the press point against the bounds
         // saved then. Rounding errors do not build up across mouse moves.
         if (_frameDragMode == HTCAPTION)

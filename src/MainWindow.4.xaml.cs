@@ -18,7 +18,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
     {
         // A drag or resize that is already running consumes every move. Releasing the button
         // outside a button-up event still ends it.
-        if (_frameDragMode != 0)
+        if (_frameDragMode != HTNOWHERE)
         {
             if (e.LeftButton != MouseButtonState.Pressed)
             {
@@ -37,11 +37,11 @@ public partial class MainWindow : Window, IPlaybackWindowShell
             _frameDragStart is { } start)
         {
             var p1 = e.GetPosition(VideoOverlayRoot);
-            // A press only becomes a move-drag (mode 2) after the pointer travels more than 4
+            // A press only becomes a move-drag (HTCAPTION) after the pointer travels more than 4
             // pixels (Manhattan distance), so plain clicks still reach the video.
             if (Math.Abs(p1.X - start.X) + Math.Abs(p1.Y - start.Y) > 4)
             {
-                BeginWindowDrag(2);
+                BeginWindowDrag(HTCAPTION);
                 return true;
             }
 
@@ -57,7 +57,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
             return false;
 
         var mode = FrameEdgeHitTest(e.GetPosition(VideoOverlayRoot));
-        if (mode == 0)
+        if (mode == HTNOWHERE)
             return false;
 
         VideoOverlayRoot.Cursor = EdgeCursor(mode);
@@ -74,15 +74,14 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         {
             uint w = 0;
             uint h = 0;
-            var rotation = _rotation;
             // For 90 and 270 degree rotation the displayed picture is sideways, so the aspect is
             // inverted. Example: 1920x1080 gives 1.78, and rotated gives 0.5625. 16:9 is the
             // fallback when the size is unknown, DirectShow is in use, or the player throws.
-            var fx = rotation == "90" || rotation == "270";
+            var sideways = _rotation == "90" || _rotation == "270";
             if (!_usingDirectShow && _player.Size(0, ref w, ref h) && w > 0 && h > 0)
             {
                 var aspect = (double)w / h;
-                return fx ? 1d / aspect : aspect;
+                return sideways ? 1d / aspect : aspect;
             }
         }
         catch

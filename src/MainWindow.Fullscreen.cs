@@ -489,9 +489,7 @@ public partial class MainWindow
     /// </summary>
     private void ArrangeSurface_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        bool arrangeEscape = e.Key == Key.Escape;
-
-        if (arrangeEscape)
+        if (e.Key == Key.Escape)
         {
             if (_arrangedMinimal)
             {

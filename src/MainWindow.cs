@@ -65,9 +65,9 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         // CircleSpectrum and MeteorSky draw around the artwork, so the art and title move down (70
         // and 96 px top margin) and the art loses its 190 px bottom margin; other styles keep the
         // art above a lower band.
-        bool artistArtPeaks = _settings.VisualizerStyle is VisualizerStyle.CircleSpectrum or VisualizerStyle.MeteorSky;
-        AudioTitleText.Margin = new Thickness(0, artistArtPeaks ? 96 : 18, 0, 0);
-        NowPlayingArt.Margin = new Thickness(40, artistArtPeaks ? 70 : 0, 40, artistArtPeaks ? 0 : 190);
+        bool drawsAroundArt = _settings.VisualizerStyle is VisualizerStyle.CircleSpectrum or VisualizerStyle.MeteorSky;
+        AudioTitleText.Margin = new Thickness(0, drawsAroundArt ? 96 : 18, 0, 0);
+        NowPlayingArt.Margin = new Thickness(40, drawsAroundArt ? 70 : 0, 40, drawsAroundArt ? 0 : 190);
         // The visualizer size depends on the layout just chosen, so it must be
         // re-applied once the new layout has actually been measured.
         _ = Dispatcher.BeginInvoke(new Action(UpdateVisualizerFocus), DispatcherPriority.Loaded);

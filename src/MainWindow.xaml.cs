@@ -426,7 +426,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         byte[]? cover = null;
         try
         {
-            probe = await _probe.ProbeAsync(file);
+            probe = await _ffmpeg.ProbeAsync(file);
             // A probe with no streams tells nothing about video, so the guess from the file
             // extension is kept in that case.
             if (probe is { Streams.Count: > 0 })
@@ -434,7 +434,7 @@ public partial class MainWindow : Window, IPlaybackWindowShell
             // Cover art is only read for audio-only media; for video the placeholder that shows it
             // stays hidden.
             if (probe is { HasCoverArt: true } && !hasVideo)
-                cover = await _probe.ReadCoverArtAsync(file);
+                cover = await _ffmpeg.ReadCoverArtAsync(file);
         }
         catch { /* probe/cover tùy chọn — phát tiếp */ }
         // Probing is awaited off the UI thread, so the user may have opened another file
@@ -583,24 +583,24 @@ public partial class MainWindow : Window, IPlaybackWindowShell
         if (AuroraA.RenderTransform is System.Windows.Media.TranslateTransform trA)
         {
             trA.BeginAnimation(System.Windows.Media.TranslateTransform.XProperty,
-                ft(-160, 160, 14.0, true, 0.0));
+                CreateLoopingAnimation(-160, 160, 14.0, true, 0.0));
         }
         if (AuroraB.RenderTransform is System.Windows.Media.TranslateTransform trB)
         {
             trB.BeginAnimation(System.Windows.Media.TranslateTransform.YProperty,
-                ft(90, -90, 11.0, true, 0.0));
+                CreateLoopingAnimation(90, -90, 11.0, true, 0.0));
         }
 
         // Logo ripple — 2 vòng lệch pha 1.3s
         foreach (var (ring, delay) in new[] { (LogoRing1, 0.0), (LogoRing2, 1.3) })
         {
-            ring.BeginAnimation(OpacityProperty, ft(0.55, 0.0, 2.6, false, delay));
+            ring.BeginAnimation(OpacityProperty, CreateLoopingAnimation(0.55, 0.0, 2.6, false, delay));
             if (ring.RenderTransform is System.Windows.Media.ScaleTransform tx)
             {
                 tx.BeginAnimation(System.Windows.Media.ScaleTransform.ScaleXProperty,
-                    ft(1.0, 1.55, 2.6, false, delay));
+                    CreateLoopingAnimation(1.0, 1.55, 2.6, false, delay));
                 tx.BeginAnimation(System.Windows.Media.ScaleTransform.ScaleYProperty,
-                    ft(1.0, 1.55, 2.6, false, delay));
+                    CreateLoopingAnimation(1.0, 1.55, 2.6, false, delay));
             }
         }
     }
